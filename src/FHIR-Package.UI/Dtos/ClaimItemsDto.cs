@@ -1,0 +1,12 @@
+namespace FHIRPackage.Dtos;
+
+public class ClaimItemsDto
+{
+    public List<ClaimItemDto> AddItems()
+    {
+        var item = new List<ClaimItemDto>();
+        return item;
+    }
+
+    public List<ClaimItemDto> Items { get; set; } = [];
+}

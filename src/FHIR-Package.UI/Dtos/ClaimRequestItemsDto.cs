@@ -1,0 +1,6 @@
+namespace FHIRPackage.Dtos;
+
+public class ClaimRequestItemsDto
+{
+    public List<ClaimItemDto> Items { get; set; } = [];
+}

@@ -1,0 +1,98 @@
+using FHIRPackage.Interfaces;
+using Hl7.Fhir.Model;
+using Hl7.Fhir.Rest;
+using Hl7.Fhir.Serialization;
+using Hl7.Fhir.Validation;
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+using System.Runtime.Intrinsics.Arm;
+using System.Threading.Tasks;
+using static Hl7.Fhir.Model.Bundle;
+
+
+namespace FHIRPackage.Services
+{
+    public class FhirClientService : IFhirClient
+    {
+        private readonly FhirClient _fhirClient;
+        
+        public FhirClientService(string endpoint)
+        {
+            if (string.IsNullOrEmpty(endpoint))
+            {
+                throw new ArgumentNullException(nameof(endpoint), "The FHIR server endpoint cannot be null or empty.");
+            }
+            _fhirClient = new FhirClient(endpoint);
+            if (_fhirClient == null)
+            {
+                throw new InvalidOperationException("Failed to initialize the FHIR client.");
+            }
+        }
+        public async Task<T> CreateAsync<T>(T resource) where T : Resource
+        {
+            return await _fhirClient.CreateAsync(resource);
+        }
+        public async Task<T> ReadAsync<T>(string resourceType, string id) where T : Resource
+        {
+            return await _fhirClient.ReadAsync<T>(resourceType + "/" + id);
+        }
+        public async Task<T> UpdateAsync<T>(T resource) where T : Resource
+        {
+            return await _fhirClient.UpdateAsync(resource);
+        }
+        public async System.Threading.Tasks.Task DeleteAsync<T>(string id) where T : Resource
+        {
+            await _fhirClient.DeleteAsync(typeof(T).Name + "/" + id);
+        }
+        public async Task<CapabilityStatement> GetConformanceStatementAsync()
+        {
+            return await _fhirClient.CapabilityStatementAsync();
+        }
+        public async Task<OperationOutcome> ValidateCodeAsync(string code, string system, string valueSetUrl)
+        {
+            var parameters = new Parameters()
+                .Add("code", new Code(code))
+                .Add("system", new FhirUri(system))
+                .Add("url", new FhirUri(valueSetUrl));
+
+            var result = await _fhirClient.WholeSystemOperationAsync("ValueSet/$validate-code", parameters);
+            return (OperationOutcome)result;
+        }
+
+        public async Task<T> GetAllAsync<T>(string resourceType, CancellationToken? ct = default) where T : Resource 
+        {
+            if (string.IsNullOrEmpty(resourceType)) throw new ArgumentNullException(nameof(resourceType));
+
+            // If resourceType is just type name, use it directly as relative URL
+            var relativeUrl = new Uri(resourceType, UriKind.Relative);
+
+            var result = await _fhirClient.GetAsync(relativeUrl, ct);
+
+            if (result is T resource)
+            {
+                return resource;
+            }
+
+            throw new InvalidOperationException($"The fetched resource is not of the expected type: {typeof(T).Name}");
+        }
+
+        public async Task<string> GetNextSequentialIdAsync<T>(string resourceType) where T : Resource
+        {
+
+            var bundle = await GetAllAsync<Bundle>(resourceType);
+            int totalResources = bundle.Total.GetValueOrDefault();
+
+            // Check if there are any resources of the given type
+            if (totalResources == 0)
+            {
+                return "1000";
+            }
+
+            int maxId = 1000 + totalResources;
+
+            return (maxId).ToString();
+        }
+
+    }
+}

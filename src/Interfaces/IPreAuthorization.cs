@@ -1,0 +1,10 @@
+using FHIRPackage.Dtos;
+using FHIRPackage.Enums;
+
+namespace FHIRPackage.Interfaces;
+public interface IPreAuthorization
+{
+
+    Task<BundleResponseDto> CreateCoverageEligibilityPreAuthorizationAsync(EligibilityRequestType requestType, CoverageEligibilityRequestDto requestDto);
+    Task<BundleResponseDto> SendPollRequestAsync(string AuthId, string insurerLicense);
+}

@@ -4,7 +4,7 @@ namespace FHIRPackage.Extensions;
 
 public static class ClaimSubTypeExtensions
 {
-    public static string ToCode(ClaimSubType subType)
+    public static string ToCode(this ClaimSubType subType)
     {
         return subType switch
         {
@@ -15,7 +15,7 @@ public static class ClaimSubTypeExtensions
         };
     }
 
-    public static string ToDisplay(ClaimSubType subType)
+    public static string ToDisplay(this ClaimSubType subType)
     {
         return subType switch
         {

@@ -7,4 +7,6 @@ public interface IPreAuthorization
 
     Task<BundleResponseDto> CreateCoverageEligibilityPreAuthorizationAsync(EligibilityRequestType requestType, CoverageEligibilityRequestDto requestDto);
     Task<BundleResponseDto> SendPollRequestAsync(string AuthId, string insurerLicense);
+    Task<BundleResponseDto> PreAuthRequest(CoverageEligibilityRequestDto requestDto, string requestType);
+    Task<BundleResponseDto> PreAuthorizationPoll(string insurerLicense, string AuthId);
 }

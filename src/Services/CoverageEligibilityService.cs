@@ -7,7 +7,7 @@ using Hl7.Fhir.Utility;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Text.Json;
-using static FHIRPackage.Enums.Enums;
+using FHIRPackage.Enums;
 using Task = System.Threading.Tasks.Task;
 
 namespace FHIRPackage.Services

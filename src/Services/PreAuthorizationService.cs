@@ -35,7 +35,7 @@ namespace FHIRPackage.Services
             }
             else
             {
-                bundleResponse = await SendCoverageEligibilityRequestAsync(requestType, requestDto);
+                bundleResponse = await SendCoverageEligibilityRequestAsync(Enum.Parse<EligibilityRequestType>(requestType), requestDto);
             }
 
             if (!bundleResponse.IsSuccess)
@@ -166,9 +166,9 @@ namespace FHIRPackage.Services
                 .SetIdentifier(
                  system: $"http://dhamani.om/license/practitioner-license",
                     value: requestDto.PractitionarLicense,
-                    coding: "http://terminology.hl7.org/CodeSystem/v2-0203",
-                    codingCode: "MD",
-                    codingDisplay: "Medical License number"
+                    typeSystem: "http://terminology.hl7.org/CodeSystem/v2-0203",
+                    typeCode: "MD",
+                    typeDisplay: "Medical License number"
                 )
 
                 .SetActive(true)
@@ -567,19 +567,19 @@ namespace FHIRPackage.Services
 
             .SetPriority("http://terminology.hl7.org/CodeSystem/processpriority", requestDto.ClaimPriority.ToString().ToLower(), requestDto.ClaimPriority.ToString())
             .SetPayee("http://terminology.hl7.org/CodeSystem/payeetype", "provider", "provider")
-            .AddCareTeam(sequence: 1, providerRef: $"http://{requestDto.ProviderDetails.License}.dhamani.om/Practitioner/" + practitionar,
-            role: "http://dhamani.om/terminology/CodeSystem/practitioner-role", roleCode: requestDto.PractitionerRole,
-                                           specialty: "http://dhamani.om/terminology/CodeSystem/practice-codes", requestDto.PractitonerQualification)
+            .AddCareTeam(sequence: 1, providerReference: $"http://{requestDto.ProviderDetails.License}.dhamani.om/Practitioner/" + practitionar,
+            roleSystem: "http://dhamani.om/terminology/CodeSystem/practitioner-role", roleCode: requestDto.PractitionerRole,
+                                           qualificationSystem: "http://dhamani.om/terminology/CodeSystem/practice-codes", requestDto.PractitonerQualification)
               .AddSupportingInfos(requestDto.ClaimDto.SupportingInfos)
              .AddDiagnosisList(requestDto.ClaimDto.DiagnosisList)
-            .AddInsurance(sequence: 1, focal: true, coverageId: $"http://{requestDto.ProviderDetails.License}.dhamani.om/Coverage/" + polictHandler.Id)
+            .AddInsurance(sequence: 1, focal: true, coverageReference: $"http://{requestDto.ProviderDetails.License}.dhamani.om/Coverage/" + polictHandler.Id)
             .AddItems(requestDto.ClaimItems)
 
             .SetTotal(totalAmounts)
             .AddEncounterExtension($"http://{requestDto.ProviderDetails.License}.dhamani.om/Encounter/" + encounterResponse.Id)
-            .AddEligibilityResponseExtension(system: coverageElegibilitySystem, value: coverageEligibilityValue)
+            .AddEligibilityResponseExtension(system: coverageElegibilitySystem, identifierValue: coverageEligibilityValue)
 
-            .AddPractitionerExtension(licenseNumber: requestDto.PractitionarLicense, arabicName: practitionarName ?? "Not found")
+            .AddPractitionerExtension(practitionerId: requestDto.PractitionarLicense, display: practitionarName ?? "Not found")
             .Build();
 
 
@@ -596,7 +596,7 @@ namespace FHIRPackage.Services
                 requestDto.InsurerDetails.License,
                 claimResourceId,
                 PatientResource.Id,
-                providerOrgId: getProviderResourceId,
+                providerId: getProviderResourceId,
                 PayerResource.Id,
                 encounterResonseId,
                 coverageId: polictHandler.Id,

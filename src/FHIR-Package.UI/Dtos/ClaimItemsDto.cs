@@ -9,4 +9,8 @@ public class ClaimItemsDto
     }
 
     public List<ClaimItemDto> Items { get; set; } = [];
+
+    public List<CareTeamDto> CareTeams { get; set; } = [];
+
+    public bool IsDental { get; set; } = false;
 }

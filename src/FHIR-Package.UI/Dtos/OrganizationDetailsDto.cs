@@ -1,4 +1,3 @@
-using FHIRPackage.Attributes;
 using FHIRPackage.DbContexts;
 using FHIRPackage.Enums;
 using FHIRPackage.Extensions;

@@ -1,4 +1,3 @@
-using FHIRPackage.Attributes;
 
 using Hl7.Fhir.Model;
 using System.ComponentModel.DataAnnotations;

@@ -224,7 +224,7 @@ namespace FHIRPackage.Services
                 DateTime monthAgo = now.AddMonths(-1);
                 // Create and add the Encounter
                 var encounter = new EncounterBuilder()
-                    .SetId(content: encounterIdForSave)
+                    .SetId(id: encounterIdForSave)
                     .SetMetaProfile("http://dhamani.om/fhir/om/dhamani-fs/StructureDefinition/encounter|1.0.0")
                     .AddIdentifier($"http://{requestDto.Provider.GetLicenseNumber(dsettings)}.dhamani.om/identifier/Encounter", $"{requestDto.ClinicCodePreFix}_{requestDto.Provider.GetLicenseNumber(dsettings)}_{encounterIdForSave}", $"http://dhamani.om/terminology/CodeSystem/coverage-type", coverageTypeCodeValue ?? "EHCPOL", coverageType ?? "extended healthcare")
                     .SetStatus(Hl7.Fhir.Model.Encounter.EncounterStatus.Finished)
@@ -1131,15 +1131,15 @@ namespace FHIRPackage.Services
                     var pollRequestBundle = new PollRequestBundleBuilder()
                         .SetId(Guid.NewGuid().ToString())
                         .AddMessageHeader(
-                           id: Guid.NewGuid().ToString(),
-                           sourceEndpoint: $"http://{organizationResourceProvider.Id}.dhamani.om",
-                           destinationEndpoint: "http://dhamani.om/license/provider-license",
-                           destinationValue: organizationResourceProvider.Identifier.First().Value,
-                           messageUri: "https://ah.stg.dhamani.om/integrator/$process-message",
-                           destinationSystem: "http://dhamani.om/license/dhamani",
-                           destinationName: "dhamani",
-                           eventCodingCode: $"http://{providerIdentifier}.dhamani.om/Task/{fetchedTask.Id}",
-                           providerIdentifierValue: providerIdentifier
+                           Guid.NewGuid().ToString(),
+                           $"http://{organizationResourceProvider.Id}.dhamani.om",
+                           "http://dhamani.om/license/provider-license",
+                           organizationResourceProvider.Identifier.First().Value,
+                           "https://ah.stg.dhamani.om/integrator/$process-message",
+                           "http://dhamani.om/license/dhamani",
+                           "dhamani",
+                           $"http://{providerIdentifier}.dhamani.om/Task/{fetchedTask.Id}",
+                           providerIdentifier
                        )
                         .AddTask(fetchedTask, providerIdentifier)
                         .AddOrganization(organizationResourceProvider, providerIdentifier)

@@ -2,7 +2,6 @@ using System.Net.Http.Headers;
 using Hl7.Fhir.Model;
 using Hl7.Fhir.Rest;
 using Hl7.Fhir.Serialization;
-using Logging.Monitor;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Generic;
@@ -17,7 +16,6 @@ using FHIRPackage.Dtos;
 using FHIRPackage.ModelsBuilder;
 using FHIRPackage.DbContexts;
 using FHIRPackage.Interfaces;
-using FHIRPackage.Extras;
 
 
 namespace FHIRPackage.Services
@@ -258,11 +256,10 @@ namespace FHIRPackage.Services
                             RejectionReason = rejectionReason,
                             Items = claimResponse?.Item?.Select(i => new PollResponseItem
                             {
-                                ProductOrServiceText = i.ProductOrService?.Text,
-                                Quantity = i.Quantity?.Value,
-                                Outcome = i.ItemElement
-                                                .GetExtension("http://hl7.org/fhir/us/davinci-pas/StructureDefinition/extension-itemPreAuthIssueDate")
-                                                ?.GetExtension("outcome")?.Value?.ToString(),
+                                ItemSequence = i.ItemSequence ?? 0,
+                                AdjudicationAmount = i.Adjudication.FirstOrDefault(a => a.Category.Coding.Any(c => c.Code == "benefit"))?.Amount?.Value ?? 0,
+                                ItemExtensionCode = (i.GetExtension("http://dhamani.om/fhir/om/dhamani-fs/StructureDefinition/extension-adjudication-outcome")
+                                                ?.Value as CodeableConcept)?.Coding.FirstOrDefault()?.Code,
                             }).ToList() ?? new List<PollResponseItem>()
                         };
 
@@ -386,11 +383,10 @@ namespace FHIRPackage.Services
 
                                 Items = claimResponse?.Item?.Select(i => new PollResponseItem
                                 {
-                                    ProductOrServiceText = i.ProductOrService?.Text,
-                                    Quantity = i.Quantity?.Value,
-                                    Outcome = i.ItemElement
-                                                    .GetExtension("http://hl7.org/fhir/us/davinci-pas/StructureDefinition/extension-itemPreAuthIssueDate")
-                                                    ?.GetExtension("outcome")?.Value?.ToString(),
+                                    ItemSequence = i.ItemSequence ?? 0,
+                                    AdjudicationAmount = i.Adjudication.FirstOrDefault(a => a.Category.Coding.Any(c => c.Code == "benefit"))?.Amount?.Value ?? 0,
+                                    ItemExtensionCode = (i.GetExtension("http://dhamani.om/fhir/om/dhamani-fs/StructureDefinition/extension-adjudication-outcome")
+                                                    ?.Value as CodeableConcept)?.Coding.FirstOrDefault()?.Code,
                                 }).ToList() ?? new List<PollResponseItem>()
                             };
 

@@ -41,7 +41,7 @@ namespace FHIRPackage.Services
                 {
                     IsSuccess = false,
                     SimplifiedResponse = null,
-                    Message = "Error: " + coverageEligibilityResponse.Message + ". Details: " + string.Join(", ", coverageEligibilityResponse.Errors),
+                    Message = "Error: " + coverageEligibilityResponse.Message + ". Details: " + string.Join(", ", coverageEligibilityResponse.Errors ?? []),
                     Errors = null
                 };
             }
@@ -74,7 +74,7 @@ namespace FHIRPackage.Services
                                                    senderName: "dhamani",
                                                    senderReference: "http://dhamani.om/license/dhamani",
                                                    focusReference: "http://" + requestDto.CoverageEligibilityRequest.Provider.License + ".dhamani.om/Claim/claim-preauth",
-                                                   responseIdentifier: requestDto.ClaimItems.EncounterId
+                                                   responseIdentifier: requestDto.CurrentEncounterId
                                                );
                         }
                         else
@@ -116,7 +116,7 @@ namespace FHIRPackage.Services
                 {
                     IsSuccess = false,
                     SimplifiedResponse = null,
-                    Message = "Error: " + coverageEligibilityResponse.Message + ". Details: " + string.Join(", ", coverageEligibilityResponse.Errors),
+                    Message = "Error: " + coverageEligibilityResponse.Message + ". Details: " + string.Join(", ", coverageEligibilityResponse.Errors ?? []),
                     Errors = null
                 };
             }
@@ -129,11 +129,11 @@ namespace FHIRPackage.Services
             {
                 throw new Exception("Required fields missing: Either Patient, Coverage entryes, or Organization not provided.");
             }
-            claimBundleBuilder.AddSupportingInfos(requestDto.ClaimItems.SupportingInfos)
-                              .AddDiagnoses(requestDto.ClaimItems.Diagnoses)
+            claimBundleBuilder.AddSupportingInfos(requestDto.ClaimDto.SupportingInfos)
+                              .AddDiagnoses(requestDto.ClaimDto.DiagnosisList)
                               .AddCareTeams(requestDto.ClaimItems.CareTeams)
                               .AddItems(requestDto.ClaimItems.Items, requestDto.ClaimItems.IsDental)
-                              .AddEncounterId(requestDto.ClaimItems.EncounterId)
+                              .AddEncounterId(requestDto.CurrentEncounterId)
                               .AddTotal(requestDto.ClaimItems.Items.Sum(item =>
                               {
                                   // Quantity falls back to 1 when missing or not positive
@@ -145,7 +145,7 @@ namespace FHIRPackage.Services
 
                                   return itemTotal;
                               }));
-            var p = claimBundleBuilder.Build().SerializeToJson();
+            var p = claimBundleBuilder.Build().ToJson();
             var jsonObject = JObject.Parse(p);
             var preAuthResponse = await _fhirClient.CreateAsync(webAppUrl, jsonObject);
             _fhirClient.HandleResponse(preAuthResponse);
@@ -251,22 +251,22 @@ namespace FHIRPackage.Services
                 TaskId = taskId,
                 PollRequestDone = false,
                 PreAuthResponse = preAuthResponseContent,
-                EncounterId = requestDto.ClaimItems.EncounterId
+                EncounterId = requestDto.CurrentEncounterId
             };
             _context.PreAuthReponses.Add(claimData);
             await _context.SaveChangesAsync();
             var pollRequestBundle = new PollRequestBundleBuilder()
                 .SetId(Guid.NewGuid().ToString())
                 .AddMessageHeader(
-                    eventCoding: Guid.NewGuid().ToString(),
-                    destinationEndpoint: "http://" + providerOrganization.Id + ".dhamani.om",
-                    destinationName: "http://dhamani.om/license/provider-license",
-                    destinationSystem: providerOrganization.Identifier.First().Value,
-                    destinationValue: webAppUrl,
-                    senderEndpoint: "http://dhamani.om/license/dhamani",
-                    senderName: "dhamani",
-                    senderReference: "http://" + requestDto.CoverageEligibilityRequest.Provider.License + ".dhamani.om/Task/" + createdTask.Id,
-                    responseIdentifier: requestDto.CoverageEligibilityRequest.Provider.License
+                    Guid.NewGuid().ToString(),
+                    "http://" + providerOrganization.Id + ".dhamani.om",
+                    "http://dhamani.om/license/provider-license",
+                    providerOrganization.Identifier.First().Value,
+                    webAppUrl,
+                    "http://dhamani.om/license/dhamani",
+                    "dhamani",
+                    "http://" + requestDto.CoverageEligibilityRequest.Provider.License + ".dhamani.om/Task/" + createdTask.Id,
+                    requestDto.CoverageEligibilityRequest.Provider.License
                 )
                 .AddTask(createdTask, requestDto.CoverageEligibilityRequest.Provider.License)
                 .AddOrganization(providerOrganization, requestDto.CoverageEligibilityRequest.Provider.License)
@@ -282,8 +282,8 @@ namespace FHIRPackage.Services
                     ClaimItems = requestDto.ClaimItems,
                     CreatedTaskId = createdTask.Id,
                     TaskId = taskId,
-                    PreAuthResponse = pollRequestBundle.SerializeToJson(),
-                    EncounterId = requestDto.ClaimItems.EncounterId ?? null
+                    PreAuthResponse = pollRequestBundle.ToJson(),
+                    EncounterId = requestDto.CurrentEncounterId ?? null
                 },
                 Errors = null
             };
@@ -574,15 +574,15 @@ namespace FHIRPackage.Services
             var pollRequestBundle = new PollRequestBundleBuilder()
                 .SetId(Guid.NewGuid().ToString())
                 .AddMessageHeader(
-                    eventCoding: Guid.NewGuid().ToString(),
-                    destinationEndpoint: "http://" + providerOrganization.Id + ".dhamani.om",
-                    destinationName: "http://dhamani.om/license/provider-license",
-                    destinationSystem: providerOrganization.Identifier.First().Value,
-                    destinationValue: "https://ah.stg.dhamani.om/integrator/$process-message",
-                    senderEndpoint: "http://dhamani.om/license/dhamani",
-                    senderName: "dhamani",
-                    senderReference: "http://" + providerLicense + ".dhamani.om/Task/" + createdTask.Id,
-                    responseIdentifier: providerLicense
+                    Guid.NewGuid().ToString(),
+                    "http://" + providerOrganization.Id + ".dhamani.om",
+                    "http://dhamani.om/license/provider-license",
+                    providerOrganization.Identifier.First().Value,
+                    "https://ah.stg.dhamani.om/integrator/$process-message",
+                    "http://dhamani.om/license/dhamani",
+                    "dhamani",
+                    "http://" + providerLicense + ".dhamani.om/Task/" + createdTask.Id,
+                    providerLicense
                 )
                 .AddTask(createdTask, providerLicense)
                 .AddOrganization(providerOrganization, providerLicense)
@@ -617,7 +617,7 @@ namespace FHIRPackage.Services
                 {
                     IsSuccess = false,
                     SimplifiedResponse = null,
-                    Message = "Error: " + response.Message + ". Details: " + string.Join(", ", response.Errors),
+                    Message = "Error: " + response.Message + ". Details: " + string.Join(", ", response.Errors ?? []),
                     Errors = null
                 };
             }

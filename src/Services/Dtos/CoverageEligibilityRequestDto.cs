@@ -28,7 +28,7 @@ namespace FHIRPackage.Dtos
 
         public ProcessPriority ProcessPriority { get; set; } = ProcessPriority.stat;
 
-        public CoverageEligibilityRequest.EligibilityRequestPurpose EligibilityRequestPurpose { get; set; } = CoverageEligibilityRequest.EligibilityRequestPurpose.benefits;
+        public CoverageEligibilityRequest.EligibilityRequestPurpose EligibilityRequestPurpose { get; set; } = Hl7.Fhir.Model.CoverageEligibilityRequest.EligibilityRequestPurpose.Benefits;
 
         public string BusinessArrangement { get; set; } = "BusinessArrangement123";
         [Required]
@@ -162,6 +162,16 @@ namespace FHIRPackage.Dtos
         // Define a property to store the encounter ID for the current instance
         public string CurrentEncounterId { get; set; }
         #endregion New Bundle - Create
+
+        // The provider and insurer of this request, as held in ProviderDetails and InsurerDetails
+        public EligibilityRequestPartiesDto CoverageEligibilityRequest => new() { Provider = ProviderDetails, Insurer = InsurerDetails };
+
+        public bool isPayerResource(Organization organization) => HasOrganizationType(organization, "ins");
+
+        public bool isProviderResource(Organization organization) => HasOrganizationType(organization, "prov");
+
+        private static bool HasOrganizationType(Organization organization, string code) =>
+            organization.Type.Any(t => t.Coding.Any(c => c.System == "http://dhamani.om/terminology/CodeSystem/organization-type" && c.Code == code));
 
     }
 }

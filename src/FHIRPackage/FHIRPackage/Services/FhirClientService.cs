@@ -1,3 +1,4 @@
+using FHIRPackage.Dtos;
 using FHIRPackage.Interfaces;
 using Hl7.Fhir.Model;
 using Hl7.Fhir.Rest;
@@ -16,6 +17,7 @@ namespace FHIRPackage.Services
     public class FhirClientService : IFhirClient
     {
         private readonly FhirClient _fhirClient;
+        private static readonly HttpClient _httpClient = new HttpClient();
         
         public FhirClientService(string endpoint)
         {
@@ -92,6 +94,39 @@ namespace FHIRPackage.Services
             int maxId = 1000 + totalResources;
 
             return (maxId).ToString();
+        }
+
+        public async Task<ProcessMessageResponseDto> CreateAsync(string url, object body)
+        {
+            var content = new StringContent(body.ToString(), System.Text.Encoding.UTF8, "application/fhir+json");
+            var response = await _httpClient.PostAsync(url, content);
+            return new ProcessMessageResponseDto
+            {
+                StatusCode = response.StatusCode,
+                Content = await response.Content.ReadAsStringAsync()
+            };
+        }
+
+        public void HandleResponse(ProcessMessageResponseDto response)
+        {
+            if ((int)response.StatusCode >= 400)
+            {
+                throw new InvalidOperationException($"The endpoint answered {(int)response.StatusCode}: {response.Content}");
+            }
+            HandleResponse(response.Content);
+        }
+
+        public void HandleResponse(string content)
+        {
+            if (new FhirJsonParser().Parse<Resource>(content) is OperationOutcome outcome)
+            {
+                throw new InvalidOperationException("The endpoint answered an OperationOutcome: " + string.Join("; ", outcome.Issue.Select(i => i.Details?.Text ?? i.Diagnostics)));
+            }
+        }
+
+        public Bundle Deserialize(string content)
+        {
+            return new FhirJsonParser().Parse<Bundle>(content);
         }
 
     }

@@ -10,10 +10,12 @@ namespace FHIRPackage.Services
 {
 	public class FhirValidation
 	{
+		private static readonly Hl7.Fhir.Specification.Source.IAsyncResourceResolver Specification = Hl7.Fhir.Specification.Source.ZipSource.CreateValidationSource();
+
 		public void ValidateResource(Resource resource)
 		{
 			// Validate the resource
-			var validator = new Hl7.Fhir.Validation.Validator(new Hl7.Fhir.Validation.ValidationSettings());
+			var validator = new Firely.Fhir.Validation.Validator(Specification, new Hl7.Fhir.Specification.Terminology.LocalTerminologyService(Specification), null, new Firely.Fhir.Validation.ValidationSettings());
 			var outcome = validator.Validate(resource);
 
 			// Check if validation was successful

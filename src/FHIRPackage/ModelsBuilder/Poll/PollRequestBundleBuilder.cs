@@ -1,3 +1,4 @@
+using FHIRPackage.DbContexts;
 using Hl7.Fhir.Model;
 
 namespace FHIRPackage.ModelsBuilder;
@@ -105,6 +106,41 @@ public class PollRequestBundleBuilder
             Resource = organization
         });
         return this;
+    }
+
+    public PollRequestBundleBuilder RebuildFromTask(PreAuthReponse preAuthReponse)
+    {
+        var providerLicense = preAuthReponse.ProviderLicense;
+        var providerOrganization = preAuthReponse.ProviderOrganization;
+        var insuranceOrganization = preAuthReponse.InsuranceOrganization;
+        var task = new TaskBuilder(preAuthReponse.CreatedTaskId)
+            .SetIdentifier($"http://{providerLicense}.dhamani.om/identifier/Task", preAuthReponse.TaskId, Identifier.IdentifierUse.Official)
+            .SetStatus(Hl7.Fhir.Model.Task.TaskStatus.Requested)
+            .SetIntent(Hl7.Fhir.Model.Task.TaskIntent.Order)
+            .SetPriority(RequestPriority.Stat)
+            .SetCode("http://dhamani.om/terminology/CodeSystem/task-code", "poll", "Poll")
+            .SetAuthoredOn(DateTime.Now)
+            .SetLastModified(DateTime.Now)
+            .SetRequester($"http://{providerLicense}.dhamani.om/Organization/{providerOrganization.Id}")
+            .SetOwner($"http://{preAuthReponse.InsurerLicense}.dhamani.om/Organization/{insuranceOrganization.Id}")
+            .AddInput("http://dhamani.om/terminology/CodeSystem/task-input-type", "include-message-type", "Include Message Type", "priorauth-response")
+            .AddInput("http://dhamani.om/terminology/CodeSystem/task-input-type", "include-message-type", "Include Message Type", "claim-response")
+            .AddInput("http://dhamani.om/terminology/CodeSystem/task-input-type", "period", "Period", preAuthReponse.CoveragePeriod)
+            .AddInput("http://dhamani.om/terminology/CodeSystem/task-input-type", "count", "Count", 10)
+            .Build();
+        return SetId(Guid.NewGuid().ToString())
+            .AddMessageHeader(Guid.NewGuid().ToString(),
+                $"http://{providerOrganization.Id}.dhamani.om",
+                "http://dhamani.om/license/provider-license",
+                providerOrganization.Identifier.First().Value,
+                $"http://{preAuthReponse.InsurerLicense}.dhamani.om/$process-message",
+                "http://dhamani.om/license/payer-license",
+                preAuthReponse.InsurerLicense,
+                $"http://{providerLicense}.dhamani.om/Task/{task.Id}",
+                providerLicense)
+            .AddTask(task, providerLicense)
+            .AddOrganization(providerOrganization, providerLicense)
+            .AddOrganization(insuranceOrganization, providerLicense);
     }
 
     public Bundle Build()

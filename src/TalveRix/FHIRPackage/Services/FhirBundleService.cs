@@ -4,15 +4,14 @@ using System.Text;
 using System.Net.Http.Headers;
 using FHIRPackage.ModelsBuilder;
 using FHIRPackage.Interfaces;
-using FHIRPackage.Models;
 using Identifier = Hl7.Fhir.Model.Identifier;
 using FHIRPackage.DbContexts;
 using FHIRPackage.Enums;
 using HttpClientToCurl;
 using System.ComponentModel.DataAnnotations;
-using HttpClientToCurl.Config;
 using Microsoft.EntityFrameworkCore;
 using Serilog;
+using Task = System.Threading.Tasks.Task;
 
 namespace FHIRPackage.Services
 {
@@ -774,6 +773,18 @@ namespace FHIRPackage.Services
 
             return response;
 
+        }
+
+        public async Task SaveClaimResponseAsync(Bundle response)
+        {
+            var claimResponse = response.Entry.Select(entry => entry.Resource).OfType<ClaimResponse>().First();
+            _context.PollResponses.Add(new PollResponse
+            {
+                AuthIdBuilder = claimResponse.Request?.Identifier?.Value,
+                ClaimResponseId = claimResponse.Id,
+                PollResponseJson = _fhirJsonSerializer.SerializeToString(response)
+            });
+            await _context.SaveChangesAsync();
         }
 
         public async Task HandledhamaniResponse(HttpResponseMessage response)

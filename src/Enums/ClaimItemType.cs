@@ -1,0 +1,5 @@
+namespace FHIRPackage.Enums;
+
+public enum ClaimItemType
+{
+}

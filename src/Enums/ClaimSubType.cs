@@ -1,0 +1,8 @@
+namespace FHIRPackage.Enums;
+
+public enum ClaimSubType
+{
+    op,
+    ip,
+    emr
+}

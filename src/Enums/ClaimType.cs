@@ -1,0 +1,7 @@
+namespace FHIRPackage.Enums;
+
+public enum ClaimType
+{
+    Institutional,
+    Professional
+}

@@ -1,0 +1,7 @@
+namespace FHIRPackage.Enums;
+
+public enum CoverageType
+{
+    EHCPOL,
+    PUBLICPOL
+}

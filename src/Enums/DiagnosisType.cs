@@ -1,0 +1,6 @@
+namespace FHIRPackage.Enums;
+
+public enum DiagnosisType
+{
+    principal
+}

@@ -1,0 +1,14 @@
+namespace FHIRPackage.Enums;
+
+public enum Insurer
+{
+    OQIC,
+    AXA,
+    Mednet,
+    Metlife,
+    NewIndia,
+    Daman,
+    Nextcare,
+    VIPUL,
+    LIVA
+}

@@ -1,0 +1,8 @@
+namespace FHIRPackage.Enums;
+
+public enum Provider
+{
+    GoldenMedicalCenter,
+    SyvelorHospital,
+    EliteHospital
+}

@@ -1,0 +1,6 @@
+namespace FHIRPackage.Dtos;
+
+public class SimplifiedIdentifierDto
+{
+    public string? Value { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace FHIRPackage.Dtos;
+
+public class SimplifiedRequestDto
+{
+    public string? Reference { get; set; }
+}

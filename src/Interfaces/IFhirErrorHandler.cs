@@ -1,0 +1,5 @@
+namespace FHIRPackage.Interfaces;
+public interface IFhirErrorHandler
+{
+    void HandleErrors(string jsonResponse);
+}

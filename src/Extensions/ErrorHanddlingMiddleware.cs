@@ -65,7 +65,7 @@ public class ErrorHandlingMiddleware
             title,
             status = (int)statusCode,
             detail = exception.Message,
-            instance = context.Request.Path,
+            instance = context.Request.Path.Value,
             correlationId
         };
 

@@ -103,6 +103,88 @@ using (var scope = app.Services.CreateScope())
     PrintResponse("2 eligibility, empty civil id", await eligibility.HandleEligibilityRequestAsync(EligibilityRequestType.CivilIdValidations, Request(scope.ServiceProvider, "")));
 }
 
+string authId, secondAuthId, claimResponseId;
+using (var scope = app.Services.CreateScope())
+{
+    // Job 3: pre-authorization through the Dhamani API, then again on the eligibility answer of its encounter
+    var preAuthorization = scope.ServiceProvider.GetRequiredService<IPreAuthorization>();
+    var context = scope.ServiceProvider.GetRequiredService<FHIRDbContext>();
+    string AuthIdOf(BundleResponseDto response) => JsonSerializer.SerializeToElement(response.SimplifiedResponse).GetProperty("PreAuthResponse").GetString();
+    var preAuth = await preAuthorization.PreAuthRequest(Request(scope.ServiceProvider), "CivilIdBenefitsAndValidations");
+    PrintResponse("3 pre-authorization", preAuth);
+    authId = AuthIdOf(preAuth);
+    var saved = context.PreAuthReponses.Single(p => p.AuthIdBuilder == authId);
+    var again = Request(scope.ServiceProvider);
+    again.CurrentEncounterId = saved.EncounterId;
+    var secondPreAuth = await preAuthorization.PreAuthRequest(again, "CivilIdBenefitsAndValidations");
+    PrintResponse($"3 pre-authorization on the eligibility of encounter {saved.EncounterId}", secondPreAuth);
+    secondAuthId = AuthIdOf(secondPreAuth);
+
+    // Job 4: its poll
+    var poll = await preAuthorization.PreAuthorizationPoll(saved.InsurerLicense, authId);
+    PrintResponse("4 pre-authorization poll", poll);
+    claimResponseId = (string)poll.SimplifiedResponse;
+    PrintResponse("4 pre-authorization poll, nothing queued", await preAuthorization.PreAuthorizationPoll(saved.InsurerLicense, authId));
+    PrintResponse("4 pre-authorization poll, unknown auth id", await preAuthorization.PreAuthorizationPoll(saved.InsurerLicense, "unknown"));
+
+    // Job 5: eligibility and pre-authorization in one call, sent to the insurer endpoint
+    var request = Request(scope.ServiceProvider);
+    request.ClaimItems.CareTeams.Add(new CareTeamDto
+    {
+        Sequence = 1, ProviderReference = "http://PRV-PROV0002.dhamani.om/Practitioner/PRV-21391023",
+        RoleSystem = "http://dhamani.om/terminology/CodeSystem/practitioner-role", RoleCode = "T13",
+        QualificationSystem = "http://dhamani.om/terminology/CodeSystem/practice-codes", QualificationCode = "GS01"
+    });
+    request.ClaimDto.SupportingInfos.Add(new SupportingInfoDto
+    {
+        Sequence = 1, CategorySystem = "http://dhamani.om/terminology/CodeSystem/claim-information-category",
+        CategoryCode = ClaimInformationCategory.chiefComplaint.ToFriendlyString(), ValueString = "Fever for three days"
+    });
+    request.ClaimDto.DiagnosisList.Add(new DiagnosisDto
+    {
+        Sequence = 1, System = "http://hl7.org/fhir/sid/icd-10-cm", Code = "R50.9",
+        TypeSystem = "http://dhamani.om/terminology/CodeSystem/diagnosis-type", TypeCode = DiagnosisType.principal.ToString()
+    });
+    var insurerPreAuth = await preAuthorization.CreateCoverageEligibilityPreAuthorizationAsync(EligibilityRequestType.CivilIdBenefitsAndValidations, request);
+    PrintResponse("5 eligibility and pre-authorization", insurerPreAuth);
+    var taskId = ((SimplifiedTaskResponseDto)insurerPreAuth.SimplifiedResponse).TaskId;
+    var insurerAuth = context.PreAuthReponses.Single(p => p.TaskId == taskId);
+    PrintResponse("5 eligibility and pre-authorization, empty civil id",
+        await preAuthorization.CreateCoverageEligibilityPreAuthorizationAsync(EligibilityRequestType.CivilIdValidations, Request(scope.ServiceProvider, "")));
+
+    // Job 6: its poll at the insurer endpoint
+    PrintResponse("6 poll at the insurer endpoint", await preAuthorization.SendPollRequestAsync(insurerAuth.AuthIdBuilder, insurerAuth.InsurerLicense));
+    PrintResponse("6 poll at the insurer endpoint, unknown auth id", await preAuthorization.SendPollRequestAsync("unknown", insurerAuth.InsurerLicense));
+}
+
+using (var scope = app.Services.CreateScope())
+{
+    // Jobs 7 to 9: the claim built from the approved pre-authorization of job 4, sent and polled
+    var claims = scope.ServiceProvider.GetRequiredService<IClaimRequestService>();
+    var claim = await claims.CreateClaimRequestAsync(claimResponseId, Request(scope.ServiceProvider));
+    var claimResource = claim.Data.Entry.Select(e => e.Resource).OfType<Claim>().Single();
+    Print("7 claim request", new
+    {
+        claim.IsSuccess, Entries = claim.Data.Entry.Select(e => e.Resource.TypeName), Use = claimResource.Use?.ToString(),
+        PreAuthRef = claimResource.Insurance[0].PreAuthRef, Items = claimResource.Item.Select(i => new { i.Sequence, Net = i.Net.Value }), Total = claimResource.Total.Value
+    });
+    PrintResponse("8 claim sent", await claims.SendClaimRequest(claim.Data, claimResponseId));
+    Print("9 claim poll", await claims.SendPollRequestAsync(claimResponseId));
+
+    // Job 10: the saved items
+    var items = scope.ServiceProvider.GetRequiredService<IClaimItemService>();
+    Print("10 claim items", (await items.GetClaimItemsByAuthId(authId)).Select(i => new { i.Sequence, i.InternalCode, i.NetValue, i.QuantityValue }));
+    PrintResponse("10 poll response items", await items.GetPollResponseItems(authId));
+    PrintResponse("10 poll response items, not polled", await items.GetPollResponseItems(secondAuthId));
+
+    // Job 11: cancel
+    var cancel = scope.ServiceProvider.GetRequiredService<ICancelRequestService>();
+    var cancelled = await cancel.CancelRequest(secondAuthId, Provider.GoldenMedicalCenter, Insurer.AXA, TaskReasonCode.NP);
+    var cancelTask = new Hl7.Fhir.Serialization.FhirJsonParser().Parse<Bundle>((string)cancelled.SimplifiedResponse).Entry.Select(e => e.Resource).OfType<Hl7.Fhir.Model.Task>().Single();
+    Print("11 cancel", new { cancelled.IsSuccess, TaskStatus = cancelTask.Status?.ToString(), Focus = cancelTask.Focus.Identifier.Value });
+    PrintResponse("11 cancel, unknown auth id", await cancel.CancelRequest("unknown", Provider.GoldenMedicalCenter, Insurer.AXA, TaskReasonCode.NP));
+}
+
 using (var scope = app.Services.CreateScope())
 {
     // Job 12: FHIR server access

@@ -124,7 +124,7 @@ namespace FHIRPackage.Services
             {
                 throw new Exception("Required fields missing: Either CoverageEligibilityRequest is null or Insurer is null.");
             }
-            var webAppUrl = BuildInsurerEndpoint(requestDto.CoverageEligibilityRequest.Insurer.License);
+            var webAppUrl = await InsurerEndpointAsync(requestDto.CoverageEligibilityRequest.Insurer.License);
             if (missingFields)
             {
                 throw new Exception("Required fields missing: Either Patient, Coverage entryes, or Organization not provided.");
@@ -294,7 +294,7 @@ namespace FHIRPackage.Services
         {
             try
             {
-                var webAppUrl = BuildInsurerEndpoint(insurerLicense);
+                var webAppUrl = await InsurerEndpointAsync(insurerLicense);
 
                 // 2. Retrieve the metadata
                 var task = await _context.PreAuthReponses.FirstOrDefaultAsync(t => t.AuthIdBuilder == AuthId);
@@ -590,6 +590,13 @@ namespace FHIRPackage.Services
             return authIdBuilder;
         }
 
+
+        // The insurer endpoint of the active DhamaniSetting when set, else the one built from the licence
+        private async Task<string> InsurerEndpointAsync(string insurerLicense)
+        {
+            var dhamaniSetting = await _context.DhamaniSettings.FirstOrDefaultAsync(x => x.IsActive == true);
+            return string.IsNullOrEmpty(dhamaniSetting?.InsurerEndpoint) ? BuildInsurerEndpoint(insurerLicense) : dhamaniSetting.InsurerEndpoint;
+        }
 
         private static string BuildInsurerEndpoint(string insurerLicense)
         {

@@ -10,12 +10,14 @@ namespace FHIRPackage.Services
 {
 	public class FhirValidation
 	{
+		// One validator on the R4 specification (specification.zip of Hl7.Fhir.Specification.Data.R4), reused: it caches what it compiles
 		private static readonly Hl7.Fhir.Specification.Source.IAsyncResourceResolver Specification = Hl7.Fhir.Specification.Source.ZipSource.CreateValidationSource();
+		private static readonly Firely.Fhir.Validation.Validator Validator = new(Specification, new Hl7.Fhir.Specification.Terminology.LocalTerminologyService(Specification), null, new Firely.Fhir.Validation.ValidationSettings());
 
 		public void ValidateResource(Resource resource)
 		{
 			// Validate the resource
-			var validator = new Firely.Fhir.Validation.Validator(Specification, new Hl7.Fhir.Specification.Terminology.LocalTerminologyService(Specification), null, new Firely.Fhir.Validation.ValidationSettings());
+			var validator = Validator;
 			var outcome = validator.Validate(resource);
 
 			// Check if validation was successful

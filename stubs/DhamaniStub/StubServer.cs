@@ -36,7 +36,11 @@ public static class StubServer
         app.MapPost("/fhir/{operation}/$validate-code", async (HttpRequest request) =>
             Fhir(store.ValidateCode(await ReadAsync<Parameters>(request))));
 
-        app.MapPost("/$process-message", async (HttpRequest request) => Answer(exchange, await ReadAsync<Bundle>(request), false));
+        app.MapPost("/$process-message", async (HttpRequest request) =>
+            // The Dhamani API takes messages only from a known client: both headers must be there.
+            string.IsNullOrEmpty(request.Headers["Clientcertsubjectcn"]) || string.IsNullOrEmpty(request.Headers["Accesskey"])
+                ? Fhir(Outcome("The Clientcertsubjectcn and Accesskey headers are required."), StatusCodes.Status401Unauthorized)
+                : Answer(exchange, await ReadAsync<Bundle>(request), false));
         app.MapPost("/integrator/$process-message", async (HttpRequest request) => Answer(exchange, await ReadAsync<Bundle>(request), true));
         return app;
     }

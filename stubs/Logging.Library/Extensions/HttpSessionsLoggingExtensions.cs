@@ -3,6 +3,7 @@
 using Logging.Library.Enums;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
 using Serilog;
 
 namespace Logging.Library.Extensions;
@@ -13,18 +14,19 @@ public static class HttpSessionsLoggingExtensions
     {
         return app.Use(async (context, next) =>
         {
+            var logger = context.RequestServices.GetService<ILogger>() ?? Log.Logger;
             var request = context.Request;
             if (infoToLog.HasFlag(HttpSessionInfoToLog.Request))
             {
                 var body = logBodies ? await ReadRequestBodyAsync(request) : null;
-                Log.Information("HTTP request {Method} {Path}{QueryString} {RequestBody}", request.Method, request.Path, request.QueryString, body);
+                logger.Information("HTTP request {Method} {Path}{QueryString} {RequestBody}", request.Method, request.Path, request.QueryString, body);
             }
 
             await next(context);
 
             if (infoToLog.HasFlag(HttpSessionInfoToLog.Response))
             {
-                Log.Information("HTTP response {Method} {Path} answered {StatusCode} {ContentType}", request.Method, request.Path, context.Response.StatusCode, context.Response.ContentType);
+                logger.Information("HTTP response {Method} {Path} answered {StatusCode} {ContentType}", request.Method, request.Path, context.Response.StatusCode, context.Response.ContentType);
             }
         });
     }

@@ -1,0 +1,109 @@
+using FHIRPackage.Enums;
+using FHIRPackage.Interfaces;
+using FHIRPackage.Services;
+using Hl7.Fhir.Model;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace FHIRPackage.Tests;
+
+[CollectionDefinition("Console", DisableParallelization = true)]
+public class ConsoleCollection
+{
+}
+
+[Collection("Console")]
+public class FhirServerAndBundleTests
+{
+    [Fact]
+    public async System.Threading.Tasks.Task FhirClient_And_DataService_WorkOnTheFhirServer()
+    {
+        await using var host = await JobHost.StartAsync();
+        using var scope = host.Scope();
+        var fhirClient = scope.ServiceProvider.GetRequiredService<IFhirClient>();
+        var dataService = scope.ServiceProvider.GetRequiredService<IFhirDataService>();
+
+        Assert.Equal("1000", await fhirClient.GetNextSequentialIdAsync<Encounter>("Encounter"));
+        var created = await fhirClient.CreateAsync(new Practitioner { Identifier = [new Identifier("http://dhamani.om/license/practitioner-license", "PRV-1")] });
+        await fhirClient.CreateAsync(new Encounter { Status = Encounter.EncounterStatus.Planned });
+        created.Active = true;
+        Assert.Equal("2", (await fhirClient.UpdateAsync(created)).Meta.VersionId);
+        Assert.True((await fhirClient.ReadAsync<Practitioner>("Practitioner", created.Id)).Active);
+        Assert.Equal(created.Id, (await dataService.GetPractitionerByCustomId("PRV-1")).Id);
+        Assert.Null(await dataService.GetPractitionerByCustomId("PRV-2"));
+        Assert.Equal(1, (await fhirClient.GetAllAsync<Bundle>("Practitioner")).Total);
+        Assert.Equal("1001", await fhirClient.GetNextSequentialIdAsync<Encounter>("Encounter"));
+        Assert.Contains("Practitioner", (await fhirClient.GetConformanceStatementAsync()).Rest[0].Resource.Select(r => r.Type));
+
+        await fhirClient.CreateAsync(new ValueSet
+        {
+            Url = "http://example.om/ValueSet/subtype",
+            Status = PublicationStatus.Active,
+            Compose = new ValueSet.ComposeComponent { Include = [new ValueSet.ConceptSetComponent { System = "http://example.om/subtype", Concept = [new ValueSet.ConceptReferenceComponent { Code = "op" }] }] }
+        });
+        Assert.Equal(OperationOutcome.IssueSeverity.Information, (await fhirClient.ValidateCodeAsync("op", "http://example.om/subtype", "http://example.om/ValueSet/subtype")).Issue[0].Severity);
+        Assert.Equal(OperationOutcome.IssueSeverity.Error, (await fhirClient.ValidateCodeAsync("ip", "http://example.om/subtype", "http://example.om/ValueSet/subtype")).Issue[0].Severity);
+
+        await fhirClient.DeleteAsync<Practitioner>(created.Id);
+        await Assert.ThrowsAsync<Hl7.Fhir.Rest.FhirOperationException>(() => dataService.GetPractitioner(created.Id));
+    }
+
+    [Fact]
+    public async System.Threading.Tasks.Task HandledhamaniResponse_ThrowsTheErrorsOfARefusal_AndHandleErrorsPrintsThem()
+    {
+        await using var host = await JobHost.StartAsync();
+        using var scope = host.Scope();
+        var bundleService = scope.ServiceProvider.GetRequiredService<IFhirBundleService>();
+        var eligibility = scope.ServiceProvider.GetRequiredService<ICoverageEligibilityService>();
+        async Task<HttpResponseMessage> SendAsync(string nationalId)
+        {
+            var request = JobHost.Request(scope.ServiceProvider, nationalId);
+            var (patient, provider, insurer, coverage, eligibilityRequest) = await EligibilityTests.CreateResourcesAsync(eligibility, request);
+            var bundle = await bundleService.CreateEligibilityRequestCivilIdValidationsBundle(request.ClinicCodePreFix, request.ProviderDetails.License,
+                request.InsurerDetails.License, eligibilityRequest.Id, coverage.Id, patient.Id, provider.Id, insurer.Id, nationalId, false, null);
+            return await bundleService.SendBundleAsync(await bundleService.SerializeBundleToJsonAsync(bundle));
+        }
+
+        await bundleService.HandledhamaniResponse(await SendAsync("12345678"));
+        var refused = await SendAsync("");
+        var refusedJson = await refused.Content.ReadAsStringAsync();
+        var error = await Assert.ThrowsAsync<Exception>(() => bundleService.HandledhamaniResponse(refused));
+        Assert.Contains("Error Code: BV-00027, Display: Patient identifier is required", error.Message);
+
+        var printed = await CaptureConsoleAsync(() =>
+        {
+            scope.ServiceProvider.GetRequiredService<IFhirErrorHandler>().HandleErrors(refusedJson);
+            return System.Threading.Tasks.Task.CompletedTask;
+        });
+        Assert.Contains("Error Code: BV-00027", printed);
+        Assert.Contains("Error Display: Patient identifier is required", printed);
+    }
+
+    [Fact]
+    public async System.Threading.Tasks.Task ValidateResource_PrintsValidOrTheIssues()
+    {
+        var validation = new FhirValidation();
+        var valid = await CaptureConsoleAsync(() => System.Threading.Tasks.Task.Run(() => validation.ValidateResource(new Patient { Gender = AdministrativeGender.Female })));
+        var invalid = await CaptureConsoleAsync(() => System.Threading.Tasks.Task.Run(() => validation.ValidateResource(new Observation())));
+
+        Assert.Contains("Resource is valid.", valid);
+        Assert.Contains("Validation failed:", invalid);
+        Assert.Contains("Severity: Error", invalid);
+    }
+
+    internal static async Task<string> CaptureConsoleAsync(Func<System.Threading.Tasks.Task> action)
+    {
+        var original = Console.Out;
+        var output = new StringWriter();
+        Console.SetOut(output);
+        try
+        {
+            await action();
+        }
+        finally
+        {
+            Console.SetOut(original);
+        }
+        return output.ToString();
+    }
+}

@@ -155,9 +155,10 @@ public class ClaimBundleBuilder
         return this;
     }
 
+    // The claim type and profile of a dental claim were set by AddClaim from ClaimItemsDto.IsDental.
     public ClaimBundleBuilder AddItems(List<ClaimItemDto> items, bool isDental)
     {
-        _claimBuilder.AddItems(new ClaimItemsDto { Items = items, IsDental = isDental });
+        _claimBuilder.AddItems(new ClaimItemsDto { Items = items });
         return this;
     }
 

@@ -185,7 +185,7 @@ public class Exchange
                 ]
             };
         }).ToList();
-        var benefit = items.Sum(i => i.Adjudication[2].Amount.Value ?? 0);
+        var benefit = items.SelectMany(i => i.Adjudication).Where(a => a.Category.Coding[0].Code == "benefit").Sum(a => a.Amount.Value ?? 0);
         return new ClaimResponse
         {
             Id = Guid.NewGuid().ToString(),

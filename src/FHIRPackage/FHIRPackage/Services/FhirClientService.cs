@@ -118,9 +118,10 @@ namespace FHIRPackage.Services
 
         public void HandleResponse(string content)
         {
-            if (new FhirJsonParser().Parse<Resource>(content) is OperationOutcome outcome)
+            var answer = Newtonsoft.Json.Linq.JObject.Parse(content);
+            if ((string)answer["resourceType"] == "OperationOutcome")
             {
-                throw new InvalidOperationException("The endpoint answered an OperationOutcome: " + string.Join("; ", outcome.Issue.Select(i => i.Details?.Text ?? i.Diagnostics)));
+                throw new InvalidOperationException("The endpoint answered an OperationOutcome: " + answer["issue"]?[0]?["details"]?["text"]);
             }
         }
 

@@ -221,7 +221,7 @@ using (var scope = app.Services.CreateScope())
     {
         Created = practitioner.Id, UpdatedVersion = updated.Meta.VersionId, ReadActive = read.Active, ByLicence = byLicence?.Id,
         PractitionersStored = all.Total, NextEncounterId = await fhirClient.GetNextSequentialIdAsync<Encounter>("Encounter"),
-        ValidCode = validCode.Issue[0].Details.Text, InvalidCode = invalidCode.Issue[0].Details.Text,
+        ValidCode = validCode.GetSingleValue<FhirString>("message").Value, InvalidCode = invalidCode.GetSingleValue<FhirString>("message").Value,
         StoredTypes = capabilities.Rest[0].Resource.Select(r => r.Type).ToList(),
         Patient = (await dataService.GetPatient(patientId)).Name[0].Family
     });

@@ -9,7 +9,7 @@ public interface IFhirClient
     Task<T> UpdateAsync<T>(T resource) where T : Resource;
     System.Threading.Tasks.Task DeleteAsync<T>(string id) where T : Resource;
     Task<CapabilityStatement> GetConformanceStatementAsync();
-    Task<OperationOutcome> ValidateCodeAsync(string code, string system, string valueSetUrl);
+    Task<Parameters> ValidateCodeAsync(string code, string system, string valueSetUrl);
     Task<T> GetAllAsync<T>(string resourceType, CancellationToken? ct = default) where T : Resource;
     Task<string> GetNextSequentialIdAsync<T>(string resourceType) where T : Resource;
     Task<ProcessMessageResponseDto> CreateAsync(string url, object body);

@@ -98,7 +98,7 @@ public class PreAuthRequestBundleBuilder
             }
         };
 
-        if (claim.Extension == null)
+        if (claim.Extension == null || claim.Extension.Count == 0)
         {
             claim.Extension = new List<Extension>();
             AddOrUpdateExtension(claim.Extension, "http://dhamani.om/fhir/om/dhamani-fs/StructureDefinition/extension-encounter", 

@@ -143,8 +143,8 @@ namespace FHIRPackage.Services
 
             var getProviderResourceId = ProviderResource.Id;
 
-            var eligibilityResponseEntry = EligibilityResponseEntry.Resource as Hl7.Fhir.Model.CoverageEligibilityResponse;
-            var coverageEligibilityResponseIdentifier = eligibilityResponseEntry.Identifier.FirstOrDefault();
+            var eligibilityResponseEntry = EligibilityResponseEntry?.Resource as Hl7.Fhir.Model.CoverageEligibilityResponse;
+            var coverageEligibilityResponseIdentifier = eligibilityResponseEntry?.Identifier.FirstOrDefault();
             if (coverageEligibilityResponseIdentifier == null || string.IsNullOrEmpty(coverageEligibilityResponseIdentifier.Value) && string.IsNullOrEmpty(coverageEligibilityResponseIdentifier.System))
             {
                 var response = new BundleResponseDto
@@ -456,6 +456,9 @@ namespace FHIRPackage.Services
             {
                 isSandbox = dhamaniSetting.IsSandbox;
             }
+            requestDto.ClaimDto ??= new ClaimDto();
+            requestDto.ClaimDto.SupportingInfos ??= new List<SupportingInfoDto>();
+            requestDto.ClaimDto.DiagnosisList ??= new List<DiagnosisDto>();
             if (isSandbox)
             {
                 var vitalSignInfo = new SupportingInfoDto
@@ -521,7 +524,7 @@ namespace FHIRPackage.Services
             {
                 foreach (var item in requestDto.ClaimDto.SupportingInfos)
                 {
-                    if (item.ReasonCode.ToLower() == "consent")
+                    if (item.ReasonCode?.ToLower() == "consent")
                     {
                         item.ValueAttachment = attachment;
                     }
@@ -534,17 +537,17 @@ namespace FHIRPackage.Services
             {
                 foreach (var item in requestDto.ClaimDto.SupportingInfos)
                 {
-                    if (item.ReasonCode.ToLower() == "cor") // Correction info
+                    if (item.ReasonCode?.ToLower() == "cor") // Correction info
                     {
                         item.ValueAttachment = correctionAttachment;
                         continue;
                     }
-                    else if (item.ReasonCode.ToLower() == "att") // additional attachments
+                    else if (item.ReasonCode?.ToLower() == "att") // additional attachments
                     {
                         item.ValueAttachment = additionalAttachment;
                         continue;
                     }
-                    else if (item.ReasonCode.ToLower() == "miss") // missing info
+                    else if (item.ReasonCode?.ToLower() == "miss") // missing info
                     {
                         item.ValueAttachment = missingAttachment;
                     }

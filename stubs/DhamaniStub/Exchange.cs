@@ -3,7 +3,7 @@
 // - eligibility: a patient whose identifier has no value is refused (error BV-00027); anyone else is covered,
 //   and when benefits are asked each comes with an allowed annual amount of AnnualLimit OMR;
 // - pre-authorizations and claims are queued for the provider and delivered once, at its next poll: every item is
-//   approved at its net amount for its quantity; the patient pays the item's patient share (copay), the insurer the rest;
+//   approved at its unit price times its quantity and factor; the patient pays the item's patient share (copay), the insurer the rest;
 // - a cancel is completed when it names an authorization the stand-in holds, and rejected otherwise.
 // Every id, identifier, reference, item and amount in an answer otherwise comes from the request.
 using Hl7.Fhir.Model;
@@ -168,7 +168,7 @@ public class Exchange
         var items = claim.Item.Select(item =>
         {
             var quantity = item.Quantity?.Value is > 0 ? item.Quantity.Value.Value : 1;
-            var eligible = (item.Net?.Value ?? 0) * quantity;
+            var eligible = (item.UnitPrice?.Value ?? 0) * quantity * (item.Factor ?? 1);
             var copay = Math.Min(eligible, (item.GetExtension(Profiles + "extension-patient-share")?.Value as Money)?.Value ?? 0);
             return new ClaimResponse.ItemComponent
             {

@@ -113,21 +113,16 @@ public class FhirStore
         }
     }
 
-    /// <summary>ValueSet/$validate-code: is the code of that system in the stored ValueSet with that url?</summary>
-    public OperationOutcome ValidateCode(Parameters parameters)
+    /// <summary>ValueSet/$validate-code: is the code of that system in the stored ValueSet with that url? Answers result and message.</summary>
+    public Parameters ValidateCode(Parameters parameters)
     {
         var code = parameters.GetSingleValue<Code>("code")?.Value;
         var system = parameters.GetSingleValue<FhirUri>("system")?.Value;
         var url = parameters.GetSingleValue<FhirUri>("url")?.Value;
         var valueSet = Search("ValueSet", null).Entry.Select(e => (ValueSet)e.Resource).FirstOrDefault(v => v.Url == url);
-        if (valueSet == null)
-        {
-            return StubServer.Outcome($"ValueSet {url} is not known.");
-        }
-        var known = valueSet.Compose?.Include.Any(i => i.System == system && i.Concept.Any(c => c.Code == code)) == true
-                    || valueSet.Expansion?.Contains.Any(c => c.System == system && c.Code == code) == true;
-        return known
-            ? StubServer.Outcome($"{system}#{code} is in {url}.", OperationOutcome.IssueSeverity.Information)
-            : StubServer.Outcome($"{system}#{code} is not in {url}.");
+        var known = valueSet?.Compose?.Include.Any(i => i.System == system && i.Concept.Any(c => c.Code == code)) == true
+                    || valueSet?.Expansion?.Contains.Any(c => c.System == system && c.Code == code) == true;
+        var message = valueSet == null ? $"ValueSet {url} is not known." : $"{system}#{code} is {(known ? "" : "not ")}in {url}.";
+        return new Parameters().Add("result", new FhirBoolean(known)).Add("message", new FhirString(message));
     }
 }

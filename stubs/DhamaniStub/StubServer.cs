@@ -32,8 +32,7 @@ public static class StubServer
             return Results.NoContent();
         });
         app.MapGet("/fhir/{type}", (string type, string? identifier) => Fhir(store.Search(type, identifier)));
-        // FhirClient.WholeSystemOperationAsync("ValueSet/$validate-code") posts to [base]/$ValueSet/$validate-code.
-        app.MapPost("/fhir/{operation}/$validate-code", async (HttpRequest request) =>
+        app.MapPost("/fhir/ValueSet/$validate-code", async (HttpRequest request) =>
             Fhir(store.ValidateCode(await ReadAsync<Parameters>(request))));
 
         app.MapPost("/$process-message", async (HttpRequest request) =>
@@ -68,12 +67,12 @@ public static class StubServer
     private static IResult Fhir(Resource resource, int status = StatusCodes.Status200OK) =>
         Results.Text(Serializer.SerializeToString(resource, true), "application/fhir+json", statusCode: status);
 
-    public static OperationOutcome Outcome(string text, OperationOutcome.IssueSeverity severity = OperationOutcome.IssueSeverity.Error) => new()
+    public static OperationOutcome Outcome(string text) => new()
     {
         Issue = [new OperationOutcome.IssueComponent
         {
-            Severity = severity,
-            Code = severity == OperationOutcome.IssueSeverity.Information ? OperationOutcome.IssueType.Informational : OperationOutcome.IssueType.Invalid,
+            Severity = OperationOutcome.IssueSeverity.Error,
+            Code = OperationOutcome.IssueType.Invalid,
             Details = new CodeableConcept { Text = text }
         }]
     };

@@ -36,6 +36,8 @@ public class ClaimTests
         Assert.Contains(authId, claim.Insurance[0].PreAuthRef);
         Assert.Equal(45m, ((Money)claim.Extension.Single(e => e.Url.EndsWith("extension-benefit")).Value).Value);
         Assert.Equal([1], claim.Item.Select(i => i.Sequence));
+        Assert.Equal(50m, claim.Item[0].Net.Value);
+        Assert.Equal("http://PRV-PROV0002.dhamani.om/identifier/Claim", claim.Identifier[0].System);
         Assert.Equal(["MessageHeader", "Claim", "Patient", "Organization", "Organization", "Coverage", "Encounter", "Practitioner"], built.Data.Entry.Select(e => e.Resource.TypeName));
 
         var sent = await claims.SendClaimRequest(built.Data, claimResponseId);
@@ -50,6 +52,47 @@ public class ClaimTests
         var item = Assert.Single(polled.ClaimResponse.ClaimItems);
         Assert.Equal(("Approved", 45m, 5m, 50m, 2), (item.AdjudicationOutcome, item.ApprovedAmount, item.CopayAmount, item.EligibleAmount, item.ApprovedQuantity));
         Assert.Single(context.ClaimPollRequests.Where(c => c.claimResponseId == claimResponseId));
+    }
+
+    [Fact]
+    public async System.Threading.Tasks.Task CreateClaimRequest_WithoutSupportingInfosOrDiagnoses_TakesTheSandboxDefaults()
+    {
+        await using var host = await JobHost.StartAsync();
+        using var scope = host.Scope();
+        var (_, claimResponseId) = await ApprovedPreAuthorizationAsync(scope.ServiceProvider);
+        var request = JobHost.Request(scope.ServiceProvider);
+        request.ClaimDto = new ClaimDto { SupportingInfos = null, DiagnosisList = null };
+
+        var built = await scope.ServiceProvider.GetRequiredService<IClaimRequestService>().CreateClaimRequestAsync(claimResponseId, request);
+
+        Assert.True(built.IsSuccess, built.Message);
+        var claim = built.Data.Entry.Select(e => e.Resource).OfType<Claim>().Single();
+        Assert.Equal(3, claim.SupportingInfo.Count);
+        Assert.Equal("A01.09", ((CodeableConcept)claim.Diagnosis.Single().Diagnosis).Coding[0].Code);
+    }
+
+    [Fact]
+    public async System.Threading.Tasks.Task PreAuthorizationAndClaim_InProduction_TakeASupportingInfoWithoutReason()
+    {
+        await using var host = await JobHost.StartAsync();
+        using var scope = host.Scope();
+        var context = scope.ServiceProvider.GetRequiredService<FHIRDbContext>();
+        (await context.DhamaniSettings.SingleAsync()).IsSandbox = false;
+        await context.SaveChangesAsync();
+        CoverageEligibilityRequestDto Request()
+        {
+            var request = JobHost.Request(scope.ServiceProvider);
+            request.ClaimDto.SupportingInfos.Add(new SupportingInfoDto { Sequence = 1, CategorySystem = "http://dhamani.om/terminology/CodeSystem/claim-information-category", CategoryCode = "vital-sign-systolic", ValueQuantity = new Quantity(120m, "mm[Hg]") });
+            return request;
+        }
+
+        var authId = await PreAuthorizationTests.PreAuthorizeAsync(scope.ServiceProvider, Request());
+        var poll = await scope.ServiceProvider.GetRequiredService<IPreAuthorization>().PreAuthorizationPoll("FI/6", authId);
+        Assert.True(poll.IsSuccess, poll.Message);
+        var built = await scope.ServiceProvider.GetRequiredService<IClaimRequestService>().CreateClaimRequestAsync((string)poll.SimplifiedResponse, Request());
+
+        Assert.True(built.IsSuccess, built.Message);
+        Assert.Equal("vital-sign-systolic", built.Data.Entry.Select(e => e.Resource).OfType<Claim>().Single().SupportingInfo.Single().Category.Coding[0].Code);
     }
 
     [Fact]

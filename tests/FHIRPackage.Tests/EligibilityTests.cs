@@ -41,6 +41,12 @@ public class EligibilityTests
         Assert.Same(response.Data, response.Bundle);
         var patient = await scope.ServiceProvider.GetRequiredService<IFhirDataService>().GetPatient(response.CoverageElegibility.PatientResource.Id);
         Assert.Equal("Al Balushi", patient.Name[0].Family);
+        Assert.Equal(("Salim Al Balushi", "Mr", "Jr"), (simplified.PatientName, patient.Name[0].Prefix.Single(), patient.Name[0].Suffix.Single()));
+        Assert.NotNull(patient.Name[0].Period.End);
+        Assert.Equal(ContactPoint.ContactPointUse.Mobile, patient.Telecom[0].Use);
+        Assert.Equal("prov", response.CoverageElegibility.ProviderResource.Identifier[0].Type.Coding[0].Code);
+        var coverageIdentifier = response.Data.Entry.Select(e => e.Resource).OfType<Coverage>().Single().Identifier[0];
+        Assert.Equal((Identifier.IdentifierUse.Official, "MR"), (coverageIdentifier.Use, coverageIdentifier.Type.Coding[0].Code));
     }
 
     [Fact]

@@ -33,6 +33,8 @@ public class FhirServerAndBundleTests
         Assert.Null(await dataService.GetPractitionerByCustomId("PRV-2"));
         Assert.Equal(1, (await fhirClient.GetAllAsync<Bundle>("Practitioner")).Total);
         Assert.Equal("1001", await fhirClient.GetNextSequentialIdAsync<Encounter>("Encounter"));
+        await fhirClient.UpdateAsync(new Encounter { Id = "1005", Status = Encounter.EncounterStatus.Planned });
+        Assert.Equal("1006", await fhirClient.GetNextSequentialIdAsync<Encounter>("Encounter"));
         Assert.Contains("Practitioner", (await fhirClient.GetConformanceStatementAsync()).Rest[0].Resource.Select(r => r.Type));
 
         await fhirClient.CreateAsync(new ValueSet
@@ -41,8 +43,8 @@ public class FhirServerAndBundleTests
             Status = PublicationStatus.Active,
             Compose = new ValueSet.ComposeComponent { Include = [new ValueSet.ConceptSetComponent { System = "http://example.om/subtype", Concept = [new ValueSet.ConceptReferenceComponent { Code = "op" }] }] }
         });
-        Assert.Equal(OperationOutcome.IssueSeverity.Information, (await fhirClient.ValidateCodeAsync("op", "http://example.om/subtype", "http://example.om/ValueSet/subtype")).Issue[0].Severity);
-        Assert.Equal(OperationOutcome.IssueSeverity.Error, (await fhirClient.ValidateCodeAsync("ip", "http://example.om/subtype", "http://example.om/ValueSet/subtype")).Issue[0].Severity);
+        Assert.True((await fhirClient.ValidateCodeAsync("op", "http://example.om/subtype", "http://example.om/ValueSet/subtype")).GetSingleValue<FhirBoolean>("result").Value);
+        Assert.False((await fhirClient.ValidateCodeAsync("ip", "http://example.om/subtype", "http://example.om/ValueSet/subtype")).GetSingleValue<FhirBoolean>("result").Value);
 
         await fhirClient.DeleteAsync<Practitioner>(created.Id);
         await Assert.ThrowsAsync<Hl7.Fhir.Rest.FhirOperationException>(() => dataService.GetPractitioner(created.Id));
@@ -77,6 +79,27 @@ public class FhirServerAndBundleTests
         });
         Assert.Contains("Error Code: BV-00027", printed);
         Assert.Contains("Error Display: Patient identifier is required", printed);
+    }
+
+    [Fact]
+    public async System.Threading.Tasks.Task CreatePreAuthRequestBundle_GivesAClaimWithoutExtensionsItsReferences()
+    {
+        await using var host = await JobHost.StartAsync();
+        using var scope = host.Scope();
+        var fhirClient = scope.ServiceProvider.GetRequiredService<IFhirClient>();
+        var request = JobHost.Request(scope.ServiceProvider);
+        var (patient, provider, insurer, coverage, _) = await EligibilityTests.CreateResourcesAsync(scope.ServiceProvider.GetRequiredService<ICoverageEligibilityService>(), request);
+        var encounter = await fhirClient.CreateAsync(new Encounter { Status = Encounter.EncounterStatus.Planned });
+        var practitioner = await fhirClient.CreateAsync(new Practitioner());
+        var claim = await fhirClient.CreateAsync(new Claim { Use = ClaimUseCode.Preauthorization, Total = new Money { Value = 50m, Currency = Money.Currencies.OMR } });
+
+        var bundle = await scope.ServiceProvider.GetRequiredService<IFhirBundleService>().CreatePreAuthRequestBundle(patient, coverage, ClinicPreFix.SFH, "response-1",
+            request.ProviderDetails.License, request.InsurerDetails.License, claim.Id, patient.Id, provider.Id, insurer.Id, encounter.Id, coverage.Id, practitioner.Id, "PRV-1", false, null);
+
+        var sent = bundle.Entry.Select(e => e.Resource).OfType<Claim>().Single();
+        Assert.Equal($"http://PRV-PROV0002.dhamani.om/Encounter/{encounter.Id}", ((ResourceReference)sent.GetExtension("http://dhamani.om/fhir/om/dhamani-fs/StructureDefinition/extension-encounter").Value).Reference);
+        Assert.Equal("response-1", ((Identifier)sent.GetExtension("http://dhamani.om/fhir/om/dhamani-fs/StructureDefinition/extension-eligibility-response").Value).Value);
+        Assert.NotNull(sent.GetExtension("http://dhamani.om/fhir/om/dhamani-fs/StructureDefinition/extension-prescriber"));
     }
 
     [Fact]

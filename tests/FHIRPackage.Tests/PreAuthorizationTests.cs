@@ -44,13 +44,17 @@ public class PreAuthorizationTests
         Assert.NotEqual(authId, secondAuthId);
     }
 
-    [Fact]
-    public async System.Threading.Tasks.Task PreAuthorizationPoll_SavesTheAdjudication_ThenFindsNothingMore()
+    [Theory]
+    [InlineData("AXA-99213")]
+    [InlineData(null)] // an item with its OSL and internal codes only
+    public async System.Threading.Tasks.Task PreAuthorizationPoll_SavesTheAdjudication_ThenFindsNothingMore(string payerCode)
     {
         await using var host = await JobHost.StartAsync();
         using var scope = host.Scope();
         var preAuthorization = scope.ServiceProvider.GetRequiredService<IPreAuthorization>();
-        var authId = await PreAuthorizeAsync(scope.ServiceProvider, JobHost.Request(scope.ServiceProvider));
+        var request = JobHost.Request(scope.ServiceProvider);
+        request.ClaimItems.Items[0].PayerCode = payerCode;
+        var authId = await PreAuthorizeAsync(scope.ServiceProvider, request);
 
         var poll = await preAuthorization.PreAuthorizationPoll("LICNS-00001", authId);
 
@@ -59,6 +63,7 @@ public class PreAuthorizationTests
         var saved = await context.PollResponses.Include(p => p.Items).SingleAsync(p => p.AuthIdBuilder == authId);
         Assert.Equal(poll.SimplifiedResponse, saved.ClaimResponseId);
         Assert.Equal((45m, 5m), (saved.BenefitAmount, saved.CopayAmount));
+        Assert.True(DateTimeOffset.Parse(saved.PeriodStart) < DateTimeOffset.Parse(saved.PeriodEnd));
         var item = Assert.Single(saved.Items);
         Assert.Equal((1, 45m, "approved"), (item.ItemSequence, item.AdjudicationAmount, item.ItemExtensionCode));
         Assert.True((await context.PreAuthReponses.AsNoTracking().SingleAsync(p => p.AuthIdBuilder == authId)).PollRequestDone);
@@ -95,6 +100,7 @@ public class PreAuthorizationTests
         Assert.Equal((50m, 45m, 5m), (adjudications["eligible"], adjudications["benefit"], adjudications["copay"]));
         Assert.True((await context.PreAuthReponses.AsNoTracking().SingleAsync(p => p.TaskId == task.TaskId)).ClaimResponseProcessed);
         Assert.Equal(answer.Id, (await context.PollResponses.SingleAsync(p => p.AuthIdBuilder == saved.AuthIdBuilder)).ClaimResponseId);
+        Assert.Equal("No 'ClaimResponse' entry found in the response.", (await preAuthorization.SendPollRequestAsync(saved.AuthIdBuilder, "LICNS-00001")).Message);
         Assert.Equal("No claim found with ID: unknown", (await preAuthorization.SendPollRequestAsync("unknown", "LICNS-00001")).Message);
     }
 

@@ -538,6 +538,9 @@ namespace FHIRPackage.Services
                 var patientId = patientReference.Split('/').Last();
 
                 bool isTestScenario = dsettings.IsSandbox == true;
+                requestDto.ClaimDto ??= new ClaimDto();
+                requestDto.ClaimDto.SupportingInfos ??= new List<SupportingInfoDto>();
+                requestDto.ClaimDto.DiagnosisList ??= new List<DiagnosisDto>();
 
                 if (isTestScenario)
                 {
@@ -623,7 +626,7 @@ namespace FHIRPackage.Services
                 {
                     foreach (var supportingInfo in requestDto.ClaimDto.SupportingInfos)
                     {
-                        if (supportingInfo.ReasonCode.ToLower() == "consent")
+                        if (supportingInfo.ReasonCode?.ToLower() == "consent")
                         {
                             supportingInfo.ValueAttachment = consentFormFile;
                         }
@@ -634,15 +637,15 @@ namespace FHIRPackage.Services
                 {
                     foreach (var supportingInfo in requestDto.ClaimDto.SupportingInfos)
                     {
-                        if (supportingInfo.ReasonCode.ToLower() == "cor")
+                        if (supportingInfo.ReasonCode?.ToLower() == "cor")
                         {
                             supportingInfo.ValueAttachment = informationCorrectionFile;
                         }
-                        else if (supportingInfo.ReasonCode.ToLower() == "att")
+                        else if (supportingInfo.ReasonCode?.ToLower() == "att")
                         {
                             supportingInfo.ValueAttachment = missingAttachmentFile;
                         }
-                        else if (supportingInfo.ReasonCode.ToLower() == "miss")
+                        else if (supportingInfo.ReasonCode?.ToLower() == "miss")
                         {
                             supportingInfo.ValueAttachment = missingInformationFile;
                         }
@@ -653,7 +656,7 @@ namespace FHIRPackage.Services
                    .SetId(claimId)
                    .SetMetaProfile("http://dhamani.om/fhir/om/dhamani-fs/StructureDefinition/institutional-claim|1.0.0")
                    .SetStatus(FinancialResourceStatusCodes.Active)
-                   .SetIdentifier("http://PROV0058-1.Dhamani.om/identifier/Claim", claimId)
+                   .SetIdentifier($"http://{provider.Identifier.FirstOrDefault()?.Value}.dhamani.om/identifier/Claim", claimId)
                    .SetType(claimResopnse.Type.Coding.FirstOrDefault()?.System, ClaimType.Institutional.ToString().ToLower(), ClaimType.Institutional.ToString())
                    .SetSubType(claimResopnse.SubType.Coding.FirstOrDefault()?.System, claimResopnse.SubType.Coding.FirstOrDefault()?.Code, claimResopnse.SubType.Text)
                    .SetUse(ClaimUseCode.Claim)

@@ -463,7 +463,7 @@ namespace FHIRPackage.ModelsBuilder
                         },
                         CareTeamSequence = item.CareTeamSequence
                     };
-                }else if(item.OslCode == null && item.InternalCode != null && item.PayerCode == null)  //dependent 
+                }else  //dependent (internal code only), or any other set of codes: each code that is given
                 {
                     fhirItem = new Claim.ItemComponent
                     {
@@ -472,8 +472,10 @@ namespace FHIRPackage.ModelsBuilder
                         {
                             Coding = new List<Coding>
                             {
-                                new Coding { System = item.InternalCodeSystem, Code = item.InternalCode, Display = item.InternalDisplay }
-                            }
+                                new Coding { System = item.OslSystem, Code = item.OslCode, Display = item.OslDisplay },
+                                new Coding { System = item.InternalCodeSystem, Code = item.InternalCode, Display = item.InternalDisplay },
+                                new Coding { System = item.PayerCodeSystem, Code = item.PayerCode, Display = item.PayerDisplay }
+                            }.Where(coding => coding.Code != null).ToList()
                         },
                         Factor = (decimal)item.Factor,
                         Serviced = new Date(item.ServicedDate.ToString("yyyy-MM-dd")),

@@ -445,7 +445,7 @@ namespace FHIRPackage.ModelsBuilder
                     },
                     Net = new Money
                     {
-                        Value = daimitem.UnitPriceValue,
+                        Value = daimitem.UnitPriceValue * (daimitem.QuantityValue ?? 1) * daimitem.Factor,
                         Currency = Money.Currencies.OMR
                     },
                     CareTeamSequence = CareTeamSequences,

@@ -27,7 +27,15 @@ namespace FHIRPackage.ModelsBuilder
             var identifier =new Identifier
             {
                 System = system,
-                Value = value
+                Value = value,
+                Use = Hl7.Fhir.Utility.EnumUtility.ParseLiteral<Identifier.IdentifierUse>(use),
+                Type = new CodeableConcept
+                {
+                    Coding = new System.Collections.Generic.List<Coding>
+                    {
+                        new Coding { System = "http://terminology.hl7.org/CodeSystem/v2-0203", Code = typeCode, Display = typeDisplay }
+                    }
+                }
             };
             _coverage.Identifier = new System.Collections.Generic.List<Identifier> { identifier };
             return this;

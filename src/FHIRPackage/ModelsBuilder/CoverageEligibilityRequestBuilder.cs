@@ -33,7 +33,7 @@ namespace FHIRPackage.ModelsBuilder
 
         public CoverageEligibilityRequestBuilder AddPurpose(CoverageEligibilityRequest.EligibilityRequestPurpose purpose)
         {
-            _coverageEligibilityRequest.Purpose = new List<CoverageEligibilityRequest.EligibilityRequestPurpose?> { purpose };
+            _coverageEligibilityRequest.PurposeElement.Add(new Code<CoverageEligibilityRequest.EligibilityRequestPurpose>(purpose));
             return this;
         }
 

@@ -220,8 +220,8 @@ namespace FHIRPackage.Services
                             TaskLastModified = task2.LastModified.ToString(),
                             TaskOwner = task2.Owner?.Reference,
                             TaskRequester = task2.Requester?.Reference,
-                            PeriodStart = task2.Input?.FirstOrDefault(i => i.Type.Coding.Any(c => c.Code == "period"))?.Value.ToString(),
-                            PeriodEnd = task2.Input?.FirstOrDefault(i => i.Type.Coding.Any(c => c.Code == "period"))?.Value.ToString(),
+                            PeriodStart = (task2.Input?.FirstOrDefault(i => i.Type.Coding.Any(c => c.Code == "period"))?.Value as Period)?.Start,
+                            PeriodEnd = (task2.Input?.FirstOrDefault(i => i.Type.Coding.Any(c => c.Code == "period"))?.Value as Period)?.End,
                             TaskCount = task2.Input?.FirstOrDefault(i => i.Type.Coding.Any(c => c.Code == "count"))?.Value.ToString(),
 
                             ClaimResponseId = claimResponse.Id,
@@ -348,8 +348,8 @@ namespace FHIRPackage.Services
                                 TaskLastModified = task2.LastModified.ToString(),
                                 TaskOwner = task2.Owner?.Reference,
                                 TaskRequester = task2.Requester?.Reference,
-                                PeriodStart = task2.Input?.FirstOrDefault(i => i.Type.Coding.Any(c => c.Code == "period"))?.Value.ToString(),
-                                PeriodEnd = task2.Input?.FirstOrDefault(i => i.Type.Coding.Any(c => c.Code == "period"))?.Value.ToString(),
+                                PeriodStart = (task2.Input?.FirstOrDefault(i => i.Type.Coding.Any(c => c.Code == "period"))?.Value as Period)?.Start,
+                                PeriodEnd = (task2.Input?.FirstOrDefault(i => i.Type.Coding.Any(c => c.Code == "period"))?.Value as Period)?.End,
                                 TaskCount = task2.Input?.FirstOrDefault(i => i.Type.Coding.Any(c => c.Code == "count"))?.Value.ToString(),
 
                                 ClaimResponseId = claimResponse.Id,
@@ -381,6 +381,7 @@ namespace FHIRPackage.Services
                                 CoverageRelationship = coverage?.Relationship?.Coding?.FirstOrDefault()?.Display,
                                 CoverageClass = coverage?.Class?.FirstOrDefault()?.Value,
 
+                                RejectionReason = claimResponse?.Item?.FirstOrDefault()?.Adjudication?.FirstOrDefault(a => a.Category.Coding.Any(c => c.Code == "eligible"))?.Reason?.Coding?.FirstOrDefault()?.Display,
                                 Items = claimResponse?.Item?.Select(i => new PollResponseItem
                                 {
                                     ItemSequence = i.ItemSequence ?? 0,

@@ -339,7 +339,7 @@ namespace FHIRPackage.Services
                 var claimResponse1 = response.Entry
                                 .Select(e => e.Resource)
                                 .OfType<ClaimResponse>()
-                                .First();
+                                .FirstOrDefault();
 
 
 
@@ -381,7 +381,7 @@ namespace FHIRPackage.Services
                                                         .SelectMany(ext => ext["extension"] as JArray ?? new JArray())
                                                         .OfType<JObject>()
                                                         .Where(ext => (string)ext["url"] == "value")
-                                                        .Select(ext => ext["valueQuantity"] ?? ext["valueMoney"]);
+                                                        .Select(ext => (ext["valueQuantity"] ?? ext["valueMoney"])?["value"]);
                                                 }
 
                                                 return new List<JToken>();

@@ -51,15 +51,15 @@ namespace FHIRPackage.Services
         {
             return await _fhirClient.CapabilityStatementAsync();
         }
-        public async Task<OperationOutcome> ValidateCodeAsync(string code, string system, string valueSetUrl)
+        public async Task<Parameters> ValidateCodeAsync(string code, string system, string valueSetUrl)
         {
             var parameters = new Parameters()
                 .Add("code", new Code(code))
                 .Add("system", new FhirUri(system))
                 .Add("url", new FhirUri(valueSetUrl));
 
-            var result = await _fhirClient.WholeSystemOperationAsync("ValueSet/$validate-code", parameters);
-            return (OperationOutcome)result;
+            var result = await _fhirClient.TypeOperationAsync<ValueSet>("validate-code", parameters);
+            return (Parameters)result;
         }
 
         public async Task<T> GetAllAsync<T>(string resourceType, CancellationToken? ct = default) where T : Resource 
@@ -83,7 +83,7 @@ namespace FHIRPackage.Services
         {
 
             var bundle = await GetAllAsync<Bundle>(resourceType);
-            int totalResources = bundle.Total.GetValueOrDefault();
+            int totalResources = bundle.Total ?? bundle.Entry.Count;
 
             // Check if there are any resources of the given type
             if (totalResources == 0)
@@ -91,7 +91,8 @@ namespace FHIRPackage.Services
                 return "1000";
             }
 
-            int maxId = 1000 + totalResources;
+            // Past the highest numeric id as well, so that an id freed by a deletion is not given again
+            int maxId = Math.Max(1000 + totalResources, bundle.Entry.Select(e => int.TryParse(e.Resource?.Id, out var id) ? id + 1 : 0).DefaultIfEmpty(0).Max());
 
             return (maxId).ToString();
         }

@@ -33,6 +33,7 @@ namespace FHIRPackage.ModelsBuilder
             {
                 System = system,
                 Value = value,
+                Type = typeSystem != null && typeCode != null ? new CodeableConcept(typeSystem, typeCode) : null
             };
 
             _organization.Identifier.Add(identifier);

@@ -70,9 +70,12 @@ namespace FHIRPackage.ModelsBuilder
             var name = new HumanName
             {
                 Use = use,
-                Text = string.Concat(given.Take(2)) + family,
+                Text = string.Join(" ", given.Take(2).Append(family).Where(part => !string.IsNullOrEmpty(part))),
                 Family = family,
-                Given = given
+                Given = given,
+                Prefix = prefix,
+                Suffix = suffix,
+                Period = periodEnd != null ? new Period { End = periodEnd } : null
             };
 
             _patient.Name.Add(name);
@@ -89,6 +92,8 @@ namespace FHIRPackage.ModelsBuilder
             {
                 System = system,
                 Value = value,
+                Use = use,
+                Period = periodEnd != null ? new Period { End = periodEnd } : null
             });
             return this;
         }
@@ -189,7 +194,7 @@ namespace FHIRPackage.ModelsBuilder
             string family, string[] given,
             string telecomSystem, string telecomValue,
             string addressLine, string city, string state, string postalCode, string country,
-            string contactPeriodStart = null)
+            string contactPeriodStart = null, AdministrativeGender? gender = null, string organizationDisplay = null)
         {
             if (_patient.Contact == null)
                 _patient.Contact = new List<Patient.ContactComponent>();
@@ -238,11 +243,11 @@ namespace FHIRPackage.ModelsBuilder
                         Start = contactPeriodStart
                     }
                 },
-                Gender = AdministrativeGender.Female,
-                Organization = new ResourceReference()
+                Gender = gender,
+                Organization = organizationDisplay != null ? new ResourceReference()
                 {
-                    Display = "Any Medical Center"
-                }
+                    Display = organizationDisplay
+                } : null
             });
 
             return this;

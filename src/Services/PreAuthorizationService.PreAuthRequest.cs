@@ -53,27 +53,27 @@ namespace FHIRPackage.Services
 
             var serializedBundle = serializer.SerializeToString(bundleResponse.Data);
 
-            var getMessageHeader = bundleResponse.Data.Entry
+            var messageHeaderFocus = bundleResponse.Data.Entry
                                 .Where(entry => entry.Resource is MessageHeader)
                                 .Select(entry => ((MessageHeader)entry.Resource).Focus.FirstOrDefault()?.Reference)
                                 .FirstOrDefault();
 
-            var claimRequestId = getMessageHeader?.Split('/').LastOrDefault();
+            var eligibilityFocusId = messageHeaderFocus?.Split('/').LastOrDefault();
 
             var EligibilityResponseEntry = bundleResponse.Data.Entry
                .FirstOrDefault(entry => entry.Resource is Hl7.Fhir.Model.CoverageEligibilityResponse);
 
-            string? path = null;
+            string? coverageTypeDisplay = null;
             string? MemberId = null;
             DateTime periodStart = DateTime.MinValue;
             DateTime periodEnd = DateTime.MinValue;
             string? coverageType = null;
-            string? coverageType2 = null;
-            var polictHandler = bundleResponse.Data.Entry
+            string? coveragePlan = null;
+            var coverage = bundleResponse.Data.Entry
                                 .Where(entry => entry.Resource is Hl7.Fhir.Model.Coverage)
                                 .Select(entry => entry.Resource as Hl7.Fhir.Model.Coverage)
                                 .FirstOrDefault();
-            if (polictHandler == null)
+            if (coverage == null)
             {
                 var response = new BundleResponseDto
                 {
@@ -83,21 +83,19 @@ namespace FHIRPackage.Services
                 };
                 return response;
             }
-            if (polictHandler != null)
+            if (coverage != null)
             {
-                polictHandler.PolicyHolder = null;
+                coverage.PolicyHolder = null;
             }
-            var serializerCoverage = new FhirJsonSerializer();
-            string PolicyHolderJson = serializerCoverage.SerializeToString(polictHandler);
 
-            if (polictHandler != null)
+            if (coverage != null)
             {
-                path = polictHandler?.Type?.Coding?.FirstOrDefault()?.Display;
-                periodStart = Convert.ToDateTime(polictHandler?.Period?.Start);
-                periodEnd = Convert.ToDateTime(polictHandler?.Period?.End);
-                coverageType = polictHandler?.Class?.FirstOrDefault(c => c.Type.Coding.FirstOrDefault()?.Code == "group")?.Value;
-                coverageType2 = polictHandler?.Class?.FirstOrDefault(c => c.Type.Coding.FirstOrDefault()?.Code == "plan")?.Value;
-                foreach (Identifier identifier in polictHandler.Identifier)
+                coverageTypeDisplay = coverage?.Type?.Coding?.FirstOrDefault()?.Display;
+                periodStart = Convert.ToDateTime(coverage?.Period?.Start);
+                periodEnd = Convert.ToDateTime(coverage?.Period?.End);
+                coverageType = coverage?.Class?.FirstOrDefault(c => c.Type.Coding.FirstOrDefault()?.Code == "group")?.Value;
+                coveragePlan = coverage?.Class?.FirstOrDefault(c => c.Type.Coding.FirstOrDefault()?.Code == "plan")?.Value;
+                foreach (Identifier identifier in coverage.Identifier)
                 {
                     if (identifier.System.Contains("memberid"))
                     {
@@ -141,7 +139,7 @@ namespace FHIRPackage.Services
                 return response;
             }
 
-            var getProviderResourceId = ProviderResource.Id;
+            var providerResourceId = ProviderResource.Id;
 
             var eligibilityResponseEntry = EligibilityResponseEntry?.Resource as Hl7.Fhir.Model.CoverageEligibilityResponse;
             var coverageEligibilityResponseIdentifier = eligibilityResponseEntry?.Identifier.FirstOrDefault();
@@ -160,7 +158,7 @@ namespace FHIRPackage.Services
             var coverageEligibilityValue = coverageEligibilityResponseIdentifier.Value;
 
             var practitionerId = Guid.NewGuid().ToString();
-            var practitionarBuilder = new PractitionerBuilder()
+            var practitionerBuilder = new PractitionerBuilder()
                 .SetId(practitionerId)
                 .SetMetaProfile("http://dhamani.om/fhir/om/dhamani-fs/StructureDefinition/practitioner|1.0.0")
                 .SetIdentifier(
@@ -175,20 +173,15 @@ namespace FHIRPackage.Services
                 .SetName(requestDto.Practitionerfamily, requestDto.Practitionerarabicfamily, requestDto.PractitionerfirstName, requestDto.PractitionermiddleName)
                 .SetGender(requestDto.PractitionerGender);
 
-            var practitioner = practitionarBuilder.Build();
+            var practitioner = practitionerBuilder.Build();
 
-            var practitionarResponse = await _fhirClient.CreateAsync(practitioner) as Hl7.Fhir.Model.Practitioner;
+            var createdPractitioner = await _fhirClient.CreateAsync(practitioner);
 
 
-            var practitionar = ((Resource)practitionarResponse).Id;
+            var createdPractitionerId = createdPractitioner.Id;
 
-            var practitionar2Serializer = new FhirJsonSerializer();
-            var practitionar2Json = practitionar2Serializer.SerializeToString(practitionarResponse);
-
-            var practitionarName = practitionarResponse.Name.FirstOrDefault()?.ToString();
-            var encounterIncrementalModel = await _fhirClient.GetNextSequentialIdAsync<Encounter>("Encounter");
-
-            var encounterId = encounterIncrementalModel;
+            var practitionerName = createdPractitioner.Name.FirstOrDefault()?.ToString();
+            var encounterId = await _fhirClient.GetNextSequentialIdAsync<Encounter>("Encounter");
 
 
             var encounterRequestBuilder = new EncounterBuilder()
@@ -197,19 +190,19 @@ namespace FHIRPackage.Services
 
 
             var encounter = encounterRequestBuilder
-            .AddIdentifier($"http://{requestDto.ProviderDetails.License}.dhamani.om/identifier/Encounter", $"{requestDto.ClinicCodePreFix}_{requestDto.ProviderDetails.License}_{encounterId}", "http://dhamani.om/terminology/CodeSystem/coverage-type", coverageType ?? "EHCPOL", path ?? "extended healthcare")
+            .AddIdentifier($"http://{requestDto.ProviderDetails.License}.dhamani.om/identifier/Encounter", $"{requestDto.ClinicCodePreFix}_{requestDto.ProviderDetails.License}_{encounterId}", "http://dhamani.om/terminology/CodeSystem/coverage-type", coverageType ?? "EHCPOL", coverageTypeDisplay ?? "extended healthcare")
             .SetStatus(Encounter.EncounterStatus.InProgress)
             .SetClass("http://terminology.hl7.org/CodeSystem/v3-ActCode", requestDto.EncounterClassCode, requestDto.EncounterClassDisplay)
             .SetSubject($"http://{requestDto.ProviderDetails.License}.dhamani.om/Patient/" + PatientResource.Id)
             .SetPeriod(DateTime.Parse($"{DateTime.Now.Year}-{DateTime.Now.Month}-{DateTime.Now.Day}"), DateTime.Parse($"{DateTime.Now.Year}-{DateTime.Now.Month}-{DateTime.Now.Day}"))
-           .SetServiceProvider($"http://{requestDto.ProviderDetails.License}.dhamani.om/Organization/" + "" + getProviderResourceId)
+           .SetServiceProvider($"http://{requestDto.ProviderDetails.License}.dhamani.om/Organization/" + "" + providerResourceId)
             .Build();
 
 
-            var encounterResponse = await _fhirClient.CreateAsync(encounter) as Hl7.Fhir.Model.Encounter;
+            var encounterResponse = await _fhirClient.CreateAsync(encounter);
 
 
-            string encounterResonseId = ((Resource)encounterResponse).Id;
+            string encounterResponseId = encounterResponse.Id;
 
             // Define the path to the local File
 
@@ -570,53 +563,53 @@ namespace FHIRPackage.Services
 
             .SetPriority("http://terminology.hl7.org/CodeSystem/processpriority", requestDto.ClaimPriority.ToString().ToLower(), requestDto.ClaimPriority.ToString())
             .SetPayee("http://terminology.hl7.org/CodeSystem/payeetype", "provider", "provider")
-            .AddCareTeam(sequence: 1, providerReference: $"http://{requestDto.ProviderDetails.License}.dhamani.om/Practitioner/" + practitionar,
+            .AddCareTeam(sequence: 1, providerReference: $"http://{requestDto.ProviderDetails.License}.dhamani.om/Practitioner/" + createdPractitionerId,
             roleSystem: "http://dhamani.om/terminology/CodeSystem/practitioner-role", roleCode: requestDto.PractitionerRole,
                                            qualificationSystem: "http://dhamani.om/terminology/CodeSystem/practice-codes", requestDto.PractitonerQualification)
               .AddSupportingInfos(requestDto.ClaimDto.SupportingInfos)
              .AddDiagnosisList(requestDto.ClaimDto.DiagnosisList)
-            .AddInsurance(sequence: 1, focal: true, coverageReference: $"http://{requestDto.ProviderDetails.License}.dhamani.om/Coverage/" + polictHandler.Id)
+            .AddInsurance(sequence: 1, focal: true, coverageReference: $"http://{requestDto.ProviderDetails.License}.dhamani.om/Coverage/" + coverage.Id)
             .AddItems(requestDto.ClaimItems)
 
             .SetTotal(totalAmounts)
             .AddEncounterExtension($"http://{requestDto.ProviderDetails.License}.dhamani.om/Encounter/" + encounterResponse.Id)
             .AddEligibilityResponseExtension(system: coverageElegibilitySystem, identifierValue: coverageEligibilityValue)
 
-            .AddPractitionerExtension(practitionerId: requestDto.PractitionarLicense, display: practitionarName ?? "Not found")
+            .AddPractitionerExtension(practitionerId: requestDto.PractitionarLicense, display: practitionerName ?? "Not found")
             .Build();
 
 
-            var claimResponse = await _fhirClient.CreateAsync(claim) as Hl7.Fhir.Model.Claim;
+            var createdClaim = await _fhirClient.CreateAsync(claim);
 
-            string claimResourceId = ((Resource)claimResponse).Id;
+            string claimResourceId = createdClaim.Id;
 
             var preauthRequestBundle = await _fhirBundleService.CreatePreAuthRequestBundle(
                 PatientResource,
-                polictHandler,
+                coverage,
                 requestDto.ClinicCodePreFix,
-                claimRequestId,
+                eligibilityFocusId,
                 requestDto.ProviderDetails.License,
                 requestDto.InsurerDetails.License,
                 claimResourceId,
                 PatientResource.Id,
-                providerId: getProviderResourceId,
+                providerId: providerResourceId,
                 PayerResource.Id,
-                encounterResonseId,
-                coverageId: polictHandler.Id,
-                practitionar, requestDto.PractitionarLicense,
+                encounterResponseId,
+                coverageId: coverage.Id,
+                createdPractitionerId, requestDto.PractitionarLicense,
                 requestDto.IsTPA,
                 requestDto.PayerDetails.License
 
                 );
 
-            var claimReuestBundleJsonString = await _fhirBundleService.SerializeBundleToJsonAsync(preauthRequestBundle);
-            var pollResponse = await _fhirBundleService.SendBundleAsync(claimReuestBundleJsonString);
-            var pollResponseJson = await pollResponse.Content.ReadAsStringAsync();
+            var preAuthRequestBundleJson = await _fhirBundleService.SerializeBundleToJsonAsync(preauthRequestBundle);
+            var preAuthHttpResponse = await _fhirBundleService.SendBundleAsync(preAuthRequestBundleJson);
+            var preAuthResponseJson = await preAuthHttpResponse.Content.ReadAsStringAsync();
 
-            if (pollResponseJson.Contains("\"resourceType\": \"OperationOutcome\""))
+            if (preAuthResponseJson.Contains("\"resourceType\": \"OperationOutcome\""))
             {
-                JObject ClaimResponse = JObject.Parse(pollResponseJson);
-                var diagnosticMessage = ClaimResponse["issue"]?[0]?["details"]?["text"]?.ToString();
+                JObject operationOutcome = JObject.Parse(preAuthResponseJson);
+                var diagnosticMessage = operationOutcome["issue"]?[0]?["details"]?["text"]?.ToString();
 
                 var response = new BundleResponseDto
                 {
@@ -627,13 +620,13 @@ namespace FHIRPackage.Services
                 return response;
             }
 
-            var pollResponseObject = JObject.Parse(pollResponseJson);
+            var preAuthResponseObject = JObject.Parse(preAuthResponseJson);
 
-            var claimResponseEntry = pollResponseObject["entry"]
+            var claimResponseEntry = preAuthResponseObject["entry"]
                ?.FirstOrDefault(entry => (string)entry["resource"]["resourceType"] == "ClaimResponse");
 
 
-            var pollResponseBundle = new Hl7.Fhir.Model.Bundle();
+            var preAuthResponseBundle = new Hl7.Fhir.Model.Bundle();
 
             List<(string? Code, string? Display, string? Expression)>? errorDetails = null;
             if (claimResponseEntry != null)
@@ -666,15 +659,15 @@ namespace FHIRPackage.Services
                 }
 
 
-                pollResponseBundle = parser.Parse<Hl7.Fhir.Model.Bundle>(pollResponseJson);
+                preAuthResponseBundle = parser.Parse<Hl7.Fhir.Model.Bundle>(preAuthResponseJson);
 
-                var preAuthResponse = await saveBundleFromPreAuthResponse(requestDto.ClaimItems, coverageElegibilitySystem, coverageEligibilityValue, serializedBundle,
-            pollResponseBundle, encounterResonseId, requestDto.ProviderDetails.License, requestDto.InsurerDetails.License, claimRequestIdentifier, pollResponseJson);
+                var authIdBuilder = await saveBundleFromPreAuthResponse(requestDto.ClaimItems, coverageElegibilitySystem, coverageEligibilityValue, serializedBundle,
+            preAuthResponseBundle, encounterResponseId, requestDto.ProviderDetails.License, requestDto.InsurerDetails.License, claimRequestIdentifier, preAuthResponseJson);
 
                 var finalResponse = new BundleResponseDto
                 {
                     IsSuccess = true,
-                    SimplifiedResponse = new { PreAuthResponse = preAuthResponse },
+                    SimplifiedResponse = new { PreAuthResponse = authIdBuilder },
                     Message = null,
                     Errors = null,
                 };

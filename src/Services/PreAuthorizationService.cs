@@ -88,9 +88,9 @@ namespace FHIRPackage.Services
                     }
                     else if (entry.Resource is Coverage c)
                     {
-                        var gr = c.Class.FirstOrDefault(c => c.Type.Coding.FirstOrDefault()?.Code == "group");
-                        var pl = c.Class.FirstOrDefault(c => c.Type.Coding.FirstOrDefault()?.Code == "plan");
-                        if (gr == null || pl == null)
+                        var groupClass = c.Class.FirstOrDefault(c => c.Type.Coding.FirstOrDefault()?.Code == "group");
+                        var planClass = c.Class.FirstOrDefault(c => c.Type.Coding.FirstOrDefault()?.Code == "plan");
+                        if (groupClass == null || planClass == null)
                         {
                             missingFields = true;
                             break;
@@ -100,10 +100,10 @@ namespace FHIRPackage.Services
                                                    subscriberReference: c.Subscriber.Reference,
                                                    beneficiaryReference: c.Beneficiary.Reference,
                                                    payorReference: c.Payor.FirstOrDefault().Reference,
-                                                   classGroupCode: gr.Value,
-                                                   classGroupName: gr.Name,
-                                                   classPlanCode: pl.Value,
-                                                   classPlanName: pl.Name
+                                                   classGroupCode: groupClass.Value,
+                                                   classGroupName: groupClass.Name,
+                                                   classPlanCode: planClass.Value,
+                                                   classPlanName: planClass.Name
                                                );
                     }
                     else
@@ -124,7 +124,7 @@ namespace FHIRPackage.Services
             {
                 throw new Exception("Required fields missing: Either CoverageEligibilityRequest is null or Insurer is null.");
             }
-            var webAppUrl = await InsurerEndpointAsync(requestDto.CoverageEligibilityRequest.Insurer.License);
+            var insurerEndpoint = await InsurerEndpointAsync(requestDto.CoverageEligibilityRequest.Insurer.License);
             if (missingFields)
             {
                 throw new Exception("Required fields missing: Either Patient, Coverage entryes, or Organization not provided.");
@@ -145,9 +145,9 @@ namespace FHIRPackage.Services
 
                                   return itemTotal;
                               }));
-            var p = claimBundleBuilder.Build().ToJson();
-            var jsonObject = JObject.Parse(p);
-            var preAuthResponse = await _fhirClient.CreateAsync(webAppUrl, jsonObject);
+            var claimBundleJson = claimBundleBuilder.Build().ToJson();
+            var jsonObject = JObject.Parse(claimBundleJson);
+            var preAuthResponse = await _fhirClient.CreateAsync(insurerEndpoint, jsonObject);
             _fhirClient.HandleResponse(preAuthResponse);
             var preAuthResponseContent = preAuthResponse.Content;
             var preAuthResponseBundle = _fhirClient.Deserialize(preAuthResponseContent);
@@ -262,7 +262,7 @@ namespace FHIRPackage.Services
                     "http://" + providerOrganization.Id + ".dhamani.om",
                     "http://dhamani.om/license/provider-license",
                     providerOrganization.Identifier.First().Value,
-                    webAppUrl,
+                    insurerEndpoint,
                     "http://dhamani.om/license/dhamani",
                     "dhamani",
                     "http://" + requestDto.CoverageEligibilityRequest.Provider.License + ".dhamani.om/Task/" + createdTask.Id,
@@ -283,7 +283,7 @@ namespace FHIRPackage.Services
                     CreatedTaskId = createdTask.Id,
                     TaskId = taskId,
                     PreAuthResponse = pollRequestBundle.ToJson(),
-                    EncounterId = requestDto.CurrentEncounterId ?? null
+                    EncounterId = requestDto.CurrentEncounterId
                 },
                 Errors = null
             };
@@ -294,11 +294,11 @@ namespace FHIRPackage.Services
         {
             try
             {
-                var webAppUrl = await InsurerEndpointAsync(insurerLicense);
+                var insurerEndpoint = await InsurerEndpointAsync(insurerLicense);
 
-                // 2. Retrieve the metadata
-                var task = await _context.PreAuthReponses.FirstOrDefaultAsync(t => t.AuthIdBuilder == AuthId);
-                if (task == null)
+                // Retrieve the metadata
+                var preAuth = await _context.PreAuthReponses.FirstOrDefaultAsync(t => t.AuthIdBuilder == AuthId);
+                if (preAuth == null)
                 {
                     return new BundleResponseDto
                     {
@@ -308,13 +308,10 @@ namespace FHIRPackage.Services
                         Errors = new List<string> { $"No claim found with ID: {AuthId}" }
                     };
                 }
-                // 4. Construct the PollRequest bundle
-                var pollRequestBundle = new PollRequestBundleBuilder().RebuildFromTask(task).Build();
+                // Construct the PollRequest bundle
+                var pollRequestBundle = new PollRequestBundleBuilder().RebuildFromTask(preAuth).Build();
 
-                var pollRequestBundleString = JsonConvert.SerializeObject(pollRequestBundle.ToJson(), Formatting.Indented);
-                var jsonObject = JsonConvert.DeserializeObject<dynamic>(pollRequestBundleString);
-
-                dynamic adjudicationResponse = await _fhirClient.CreateAsync(webAppUrl, jsonObject);
+                var adjudicationResponse = await _fhirClient.CreateAsync(insurerEndpoint, pollRequestBundle.ToJson());
                 string content = adjudicationResponse.Content ?? adjudicationResponse.ToString();
 
 
@@ -336,7 +333,7 @@ namespace FHIRPackage.Services
 
                 // Extract ClaimResponse resource
 
-                var claimResponse1 = response.Entry
+                var claimResponse = response.Entry
                                 .Select(e => e.Resource)
                                 .OfType<ClaimResponse>()
                                 .FirstOrDefault();
@@ -369,7 +366,7 @@ namespace FHIRPackage.Services
                 var claimResponseTotal = claimResponseEntry["resource"]["total"]?
                                         .FirstOrDefault(total => (string)total["category"]["coding"][0]["code"] == "benefit")?["amount"]?["value"];
                 var meta = claimResponseEntry["resource"]["meta"];
-                var provider = claimResponseEntry["resource"]["item"]?
+                var providerPayable = claimResponseEntry["resource"]["item"]?
                                             .SelectMany(item =>
                                             {
                                                 if (item is not JObject itemObj) return new List<JToken>();
@@ -398,9 +395,9 @@ namespace FHIRPackage.Services
                     ?.FirstOrDefault(ext => (string)ext["url"] == "http://dhamani.om/fhir/om/dhamani-fs/structuredefinition/extension-error-expression")?["valueString"]?.ToString();
 
                 // Save processed data to claim
-                task.CreatedClaimResponseId = claimResponse1.Id;
-                task.ClaimResponseProcessed = true;
-                task.PollResponse = content;
+                preAuth.CreatedClaimResponseId = claimResponse.Id;
+                preAuth.ClaimResponseProcessed = true;
+                preAuth.PollResponse = content;
 
                 await _fhirBundleService.SaveClaimResponseAsync(response);
                 await _context.SaveChangesAsync();
@@ -417,7 +414,7 @@ namespace FHIRPackage.Services
                         Created = claimResponseEntry["resource"]?["created"]?.ToString(),
                         Request = new SimplifiedRequestDto
                         {
-                            Reference = task.AuthIdBuilder
+                            Reference = preAuth.AuthIdBuilder
                         },
                         Outcome = claimResponseEntry["resource"]?["outcome"]?.ToString(),
                         Provider = new SimplifiedIdentifierDto
@@ -435,7 +432,7 @@ namespace FHIRPackage.Services
                                     }).ToList()
                                 }).ToList(),
                         TotalAmount = (decimal?)claimResponseTotal,
-                        ProviderPayable = (decimal?)provider,
+                        ProviderPayable = (decimal?)providerPayable,
                         Code = code,
                         Display = display,
                         Expression = expression

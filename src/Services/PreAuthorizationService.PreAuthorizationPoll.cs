@@ -37,13 +37,13 @@ namespace FHIRPackage.Services
                     Errors = null
                 };
             }
-            var _fhirJsonParser = new FhirJsonParser();
+            var fhirJsonParser = new FhirJsonParser();
             try
             {
-                var CoveragePeriod = _fhirJsonParser.Parse<Period>(preAuth.CoveragePeriodJson);
-                var storedClaimResponse = _fhirJsonParser.Parse<ClaimResponse>(preAuth.ClaimResponseJson);
-                var OrgProvider = _fhirJsonParser.Parse<Organization>(preAuth.ProviderOrganizationJson);
-                var OrgInsurer = _fhirJsonParser.Parse<Organization>(preAuth.InsuranceOrganizationJson);
+                var CoveragePeriod = fhirJsonParser.Parse<Period>(preAuth.CoveragePeriodJson);
+                var storedClaimResponse = fhirJsonParser.Parse<ClaimResponse>(preAuth.ClaimResponseJson);
+                var OrgProvider = fhirJsonParser.Parse<Organization>(preAuth.ProviderOrganizationJson);
+                var OrgInsurer = fhirJsonParser.Parse<Organization>(preAuth.InsuranceOrganizationJson);
 
                 var insurerIdentifier = OrgInsurer.Identifier.FirstOrDefault(id => id.System == "http://dhamani.om/license/payer-license");
                 if (insurerIdentifier != null && insurerIdentifier.Value != "DHAMANI")
@@ -60,7 +60,7 @@ namespace FHIRPackage.Services
                 var createdTaskId = preAuth.CreatedTaskId;
 
                 var taskId = preAuth.TaskId;
-                var task = await _fhirClient.ReadAsync<Task>($"Task", createdTaskId);
+                var task = await _fhirClient.ReadAsync<Task>("Task", createdTaskId);
                 if (task == null)
                 {
                     return new BundleResponseDto
@@ -86,17 +86,17 @@ namespace FHIRPackage.Services
                     }
                 }
 
-                var providerLicenseExists = false;
+                var identifierOutdated = false;
                 foreach (var identifier in task.Identifier)
                 {
                     if (identifier.System == $"http://{providerLicense}.dhamani.om/identifier/Task" && identifier.Value != task.Id)
                     {
-                        providerLicenseExists = true;
+                        identifierOutdated = true;
                         break;
                     }
                 }
 
-                if (providerLicenseExists)
+                if (identifierOutdated)
                 {
                     task.Identifier.Clear();
                     task.Identifier.Add(new Identifier
@@ -136,9 +136,9 @@ namespace FHIRPackage.Services
                 var httpResponseMessage = await _fhirBundleService.SendBundleAsync(pollRequestBundleJson);
 
                 var content = await httpResponseMessage.Content.ReadAsStringAsync();
-                var preAuthPollResponse = _fhirJsonParser.Parse<Bundle>(content);
+                var preAuthPollResponse = fhirJsonParser.Parse<Bundle>(content);
 
-                var task2 = preAuthPollResponse.Entry.Select(entry => entry.Resource).OfType<Task>().FirstOrDefault();
+                var responseTask = preAuthPollResponse.Entry.Select(entry => entry.Resource).OfType<Task>().FirstOrDefault();
                 var allBundles = preAuthPollResponse.Entry.Select(entry => entry.Resource).OfType<Bundle>().ToList();
 
                 if (allBundles.Count > 0)
@@ -156,7 +156,7 @@ namespace FHIRPackage.Services
                         var claimResponse = firstBundle.Entry.Select(entry => entry.Resource).OfType<ClaimResponse>().FirstOrDefault();
                         var coverage = firstBundle.Entry.Select(entry => entry.Resource).OfType<Coverage>().FirstOrDefault();
 
-                        if (task2 == null)
+                        if (responseTask == null)
                         {
                             return new BundleResponseDto
                             {
@@ -190,9 +190,6 @@ namespace FHIRPackage.Services
 
                         if (claimResponse?.Request != null)
                         {
-                            var operation = claimResponse.Request.Type;
-                            var system = claimResponse.Request.Identifier?.System;
-
                             PreAuthId = claimResponse.Request.Identifier?.Value;
                         }
                         else
@@ -212,17 +209,17 @@ namespace FHIRPackage.Services
                             ResourceType = preAuthPollResponse.Type.ToString(),
                             BundleId = preAuthPollResponse.Id,
                             ResponseCode = httpResponseMessage.StatusCode.ToString(),
-                            TaskStatus = task2.Status.ToString(),
-                            TaskIntent = task2.Intent.ToString(),
-                            TaskPriority = task2.Priority.ToString(),
-                            TaskCode = task2.Code?.Text,
-                            TaskAuthoredOn = task2.AuthoredOn.ToString(),
-                            TaskLastModified = task2.LastModified.ToString(),
-                            TaskOwner = task2.Owner?.Reference,
-                            TaskRequester = task2.Requester?.Reference,
-                            PeriodStart = (task2.Input?.FirstOrDefault(i => i.Type.Coding.Any(c => c.Code == "period"))?.Value as Period)?.Start,
-                            PeriodEnd = (task2.Input?.FirstOrDefault(i => i.Type.Coding.Any(c => c.Code == "period"))?.Value as Period)?.End,
-                            TaskCount = task2.Input?.FirstOrDefault(i => i.Type.Coding.Any(c => c.Code == "count"))?.Value.ToString(),
+                            TaskStatus = responseTask.Status.ToString(),
+                            TaskIntent = responseTask.Intent.ToString(),
+                            TaskPriority = responseTask.Priority.ToString(),
+                            TaskCode = responseTask.Code?.Text,
+                            TaskAuthoredOn = responseTask.AuthoredOn.ToString(),
+                            TaskLastModified = responseTask.LastModified.ToString(),
+                            TaskOwner = responseTask.Owner?.Reference,
+                            TaskRequester = responseTask.Requester?.Reference,
+                            PeriodStart = (responseTask.Input?.FirstOrDefault(i => i.Type.Coding.Any(c => c.Code == "period"))?.Value as Period)?.Start,
+                            PeriodEnd = (responseTask.Input?.FirstOrDefault(i => i.Type.Coding.Any(c => c.Code == "period"))?.Value as Period)?.End,
+                            TaskCount = responseTask.Input?.FirstOrDefault(i => i.Type.Coding.Any(c => c.Code == "count"))?.Value.ToString(),
 
                             ClaimResponseId = claimResponse.Id,
                             ClaimResponseStatus = claimResponse.Status?.ToString(),
@@ -286,7 +283,7 @@ namespace FHIRPackage.Services
                                 var claimResponse = fhirBundle.Entry.Select(entry => entry.Resource).OfType<ClaimResponse>().FirstOrDefault();
                                 var coverage = fhirBundle.Entry.Select(entry => entry.Resource).OfType<Coverage>().FirstOrDefault();
 
-                            if (task2 == null)
+                            if (responseTask == null)
                             {
                                 return new BundleResponseDto
                                 {
@@ -318,9 +315,6 @@ namespace FHIRPackage.Services
 
                             if (claimResponse?.Request != null)
                             {
-                                var operation = claimResponse.Request.Type;
-                                var system = claimResponse.Request.Identifier?.System;
-
                                 PreAuthId = claimResponse.Request.Identifier?.Value;
                             }
                             else
@@ -340,17 +334,17 @@ namespace FHIRPackage.Services
                                 ResourceType = preAuthPollResponse.Type.ToString(),
                                 BundleId = preAuthPollResponse.Id,
                                 ResponseCode = httpResponseMessage.StatusCode.ToString(),
-                                TaskStatus = task2.Status.ToString(),
-                                TaskIntent = task2.Intent.ToString(),
-                                TaskPriority = task2.Priority.ToString(),
-                                TaskCode = task2.Code?.Text,
-                                TaskAuthoredOn = task2.AuthoredOn.ToString(),
-                                TaskLastModified = task2.LastModified.ToString(),
-                                TaskOwner = task2.Owner?.Reference,
-                                TaskRequester = task2.Requester?.Reference,
-                                PeriodStart = (task2.Input?.FirstOrDefault(i => i.Type.Coding.Any(c => c.Code == "period"))?.Value as Period)?.Start,
-                                PeriodEnd = (task2.Input?.FirstOrDefault(i => i.Type.Coding.Any(c => c.Code == "period"))?.Value as Period)?.End,
-                                TaskCount = task2.Input?.FirstOrDefault(i => i.Type.Coding.Any(c => c.Code == "count"))?.Value.ToString(),
+                                TaskStatus = responseTask.Status.ToString(),
+                                TaskIntent = responseTask.Intent.ToString(),
+                                TaskPriority = responseTask.Priority.ToString(),
+                                TaskCode = responseTask.Code?.Text,
+                                TaskAuthoredOn = responseTask.AuthoredOn.ToString(),
+                                TaskLastModified = responseTask.LastModified.ToString(),
+                                TaskOwner = responseTask.Owner?.Reference,
+                                TaskRequester = responseTask.Requester?.Reference,
+                                PeriodStart = (responseTask.Input?.FirstOrDefault(i => i.Type.Coding.Any(c => c.Code == "period"))?.Value as Period)?.Start,
+                                PeriodEnd = (responseTask.Input?.FirstOrDefault(i => i.Type.Coding.Any(c => c.Code == "period"))?.Value as Period)?.End,
+                                TaskCount = responseTask.Input?.FirstOrDefault(i => i.Type.Coding.Any(c => c.Code == "count"))?.Value.ToString(),
 
                                 ClaimResponseId = claimResponse.Id,
                                 ClaimResponseStatus = claimResponse.Status?.ToString(),

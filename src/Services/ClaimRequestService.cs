@@ -94,8 +94,6 @@ namespace FHIRPackage.Services
 
                     if (claimResponseEntry?.Request != null)
                     {
-                        var requestType = claimResponseEntry.Request.Type;
-                        var sourceSystem = claimResponseEntry.Request.Identifier?.System;
                         var authIdBuilderValue = claimResponseEntry.Request.Identifier?.Value;
 
                         if (authIdBuilderValue == pollResponse.AuthIdBuilder && claimResponseEntry.Id == claimResponseId)
@@ -119,7 +117,6 @@ namespace FHIRPackage.Services
                 }
 
                 // Extract relevant data from the nested bundle
-                ClaimResponse claimResopnse = claimResponse;
                 Patient patient = nestedBundle.Entry.Select(entry => entry.Resource).OfType<Patient>().FirstOrDefault();
                 Organization provider = nestedBundle.Entry.Select(entry => entry.Resource).OfType<Organization>().FirstOrDefault(org => org.Type.Any(t => t.Coding.Any(c => c.Code == "prov")));
                 if (provider == null)
@@ -132,9 +129,9 @@ namespace FHIRPackage.Services
                     insurer = pollResponseData.Entry.Select(entry => entry.Resource).OfType<Organization>().FirstOrDefault(org => org.Type.Any(t => t.Coding.Any(c => c.System == "http://dhamani.om/terminology/CodeSystem/organization-type" && c.Code == "ins")));
                 }
 
-                var dsettings = await _context.DhamaniSettings.FirstOrDefaultAsync(x => x.IsActive == true);
+                var dhamaniSetting = await _context.DhamaniSettings.FirstOrDefaultAsync(x => x.IsActive == true);
 
-                if (dsettings == null)
+                if (dhamaniSetting == null)
                 {
                     _logger.Error("Dhamani settings are not found in the database.");
                     var errorResponse = new BundleResponseDto
@@ -151,7 +148,7 @@ namespace FHIRPackage.Services
                     var identifier = insurer.Identifier.FirstOrDefault(id => id.System == "http://dhamani.om/license/payer-license");
                     if (identifier != null && requestDto.Insurer != Insurer.Nextcare && requestDto.Insurer != Insurer.Mednet && requestDto.Insurer != Insurer.VIPUL)
                     {
-                        identifier.Value = requestDto.Insurer.GetLicenseNumber(dsettings);
+                        identifier.Value = requestDto.Insurer.GetLicenseNumber(dhamaniSetting);
                         insurer.Name = requestDto.Insurer.GetName();
                     }
                 }
@@ -164,7 +161,7 @@ namespace FHIRPackage.Services
                 DateTime periodStart = default;
                 DateTime periodEnd = default;
                 string coverageTypeCodeValue = null;
-                string coverageTypeCodeValueEncouter = null;
+                string coveragePlanValue = null;
                 var serializer = new FhirJsonSerializer();
 
                 // Serialize the Coverage object to JSON
@@ -184,7 +181,7 @@ namespace FHIRPackage.Services
                     coverageTypeCodeValue = coverage?.Class?.
                      FirstOrDefault(c => c.Type.Coding.FirstOrDefault()?.Code == "group")?.Value;
 
-                    coverageTypeCodeValueEncouter = coverage?.Class?.
+                    coveragePlanValue = coverage?.Class?.
                      FirstOrDefault(c => c.Type.Coding.FirstOrDefault()?.Code == "plan")?.Value;
                 }
 
@@ -207,18 +204,11 @@ namespace FHIRPackage.Services
                 // Send the Practitioner to the FHIR server
                 var createdPractitioner = await _fhirClient.CreateAsync(practitioner);
 
-                var fhirJsonSerializer = new FhirJsonSerializer();
-                string practitionerString = fhirJsonSerializer.SerializeToString(createdPractitioner);
-
                 // Extract the practitioner name
                 var practitionerName = createdPractitioner.Name.FirstOrDefault()?.ToString();
 
-                string sequentialId = null;
-
                 // Calculate the next Encounter ID
-                sequentialId = await _fhirClient.GetNextSequentialIdAsync<Hl7.Fhir.Model.Encounter>("Encounter");
-
-                var encounterIdForSave = sequentialId;
+                var encounterIdForSave = await _fhirClient.GetNextSequentialIdAsync<Hl7.Fhir.Model.Encounter>("Encounter");
 
                 DateTime now = DateTime.Now;
                 DateTime monthAgo = now.AddMonths(-1);
@@ -226,12 +216,12 @@ namespace FHIRPackage.Services
                 var encounter = new EncounterBuilder()
                     .SetId(id: encounterIdForSave)
                     .SetMetaProfile("http://dhamani.om/fhir/om/dhamani-fs/StructureDefinition/encounter|1.0.0")
-                    .AddIdentifier($"http://{requestDto.Provider.GetLicenseNumber(dsettings)}.dhamani.om/identifier/Encounter", $"{requestDto.ClinicCodePreFix}_{requestDto.Provider.GetLicenseNumber(dsettings)}_{encounterIdForSave}", $"http://dhamani.om/terminology/CodeSystem/coverage-type", coverageTypeCodeValue ?? "EHCPOL", coverageType ?? "extended healthcare")
+                    .AddIdentifier($"http://{requestDto.Provider.GetLicenseNumber(dhamaniSetting)}.dhamani.om/identifier/Encounter", $"{requestDto.ClinicCodePreFix}_{requestDto.Provider.GetLicenseNumber(dhamaniSetting)}_{encounterIdForSave}", $"http://dhamani.om/terminology/CodeSystem/coverage-type", coverageTypeCodeValue ?? "EHCPOL", coverageType ?? "extended healthcare")
                     .SetStatus(Hl7.Fhir.Model.Encounter.EncounterStatus.Finished)
                     .SetClass("http://terminology.hl7.org/CodeSystem/v3-ActCode", requestDto.EncounterClassCode, requestDto.EncounterClassDisplay)
-                    .SetSubject($"http://{requestDto.Provider.GetLicenseNumber(dsettings)}.dhamani.om/Patient/{patient.Id}")
+                    .SetSubject($"http://{requestDto.Provider.GetLicenseNumber(dhamaniSetting)}.dhamani.om/Patient/{patient.Id}")
                     .SetPeriod(DateTime.Parse($"{monthAgo.Year}-{monthAgo.Month}-{monthAgo.Day}"), DateTime.Parse($"{now.Year}-{now.Month}-{now.Day}"))
-                    .SetServiceProvider($"http://{requestDto.Provider.GetLicenseNumber(dsettings)}.dhamani.om/Organization/{provider.Id}")
+                    .SetServiceProvider($"http://{requestDto.Provider.GetLicenseNumber(dhamaniSetting)}.dhamani.om/Organization/{provider.Id}")
                     .Build();
 
                 // Save the new Encounter to the FHIR server
@@ -494,7 +484,7 @@ namespace FHIRPackage.Services
                     }
                 }
 
-                Attachment acknowledgementForFile = new Attachment
+                Attachment acknowledgementFormFile = new Attachment
                 {
                     ContentType = "application/pdf",
                     Data = acknowledgementFormBytes,
@@ -504,17 +494,16 @@ namespace FHIRPackage.Services
 
 
                 // Check for required resources before constructing the new bundle
-                if (claimResopnse == null || patient == null || provider == null || insurer == null)
+                if (claimResponse == null || patient == null || provider == null || insurer == null)
                     throw new InvalidOperationException("Required resources are missing in the nested bundle.");
 
-                var extractedItemsResponse = await ExtractItemsFromClaimResponse(claimResopnse);
-                var items = extractedItemsResponse;
+                var items = await ExtractItemsFromClaimResponse(claimResponse);
 
                 // Initialize ClaimRequestBuilder with required resources
                 var claimId = $"{requestDto.ClinicCodePreFix}-ATH-{DateTime.Now.Year}-{Guid.NewGuid().ToString().Replace("-", "")}";
 
                 // Find the prior authorization identifier of the claim response
-                var priorAuthIdentifier = claimResopnse.Identifier.FirstOrDefault(i => !string.IsNullOrEmpty(i.System) && (i.System.Contains("insurer") || i.System.Contains("claimresponse") || i.System.Contains("ClaimResponse")));
+                var priorAuthIdentifier = claimResponse.Identifier.FirstOrDefault(i => !string.IsNullOrEmpty(i.System) && (i.System.Contains("insurer") || i.System.Contains("claimresponse") || i.System.Contains("ClaimResponse")));
                 if (priorAuthIdentifier == null)
                 {
                     priorAuthIdentifier = new Identifier
@@ -534,15 +523,15 @@ namespace FHIRPackage.Services
                     .Split('/')
                     .LastOrDefault();
 
-                var patientReference = claimResopnse.Patient.Reference;
+                var patientReference = claimResponse.Patient.Reference;
                 var patientId = patientReference.Split('/').Last();
 
-                bool isTestScenario = dsettings.IsSandbox == true;
+                bool isSandbox = dhamaniSetting.IsSandbox == true;
                 requestDto.ClaimDto ??= new ClaimDto();
                 requestDto.ClaimDto.SupportingInfos ??= new List<SupportingInfoDto>();
                 requestDto.ClaimDto.DiagnosisList ??= new List<DiagnosisDto>();
 
-                if (isTestScenario)
+                if (isSandbox)
                 {
                     SupportingInfoDto vitalsSigns = new SupportingInfoDto
                     {
@@ -574,7 +563,7 @@ namespace FHIRPackage.Services
                         Sequence = 3,
                         CategorySystem = "http://dhamani.om/terminology/CodeSystem/claim-information-category",
                         CategoryCode = "attachment",
-                        ValueAttachment = acknowledgementForFile,
+                        ValueAttachment = acknowledgementFormFile,
                         ReasonSystem = "http://dhamani.om/terminology/CodeSystem/info-reason",
                         ReasonCode = "acknowledgement",
                         ReasonDisplay = "patient acknowledgement form"
@@ -622,7 +611,7 @@ namespace FHIRPackage.Services
                 }
 
                 // Update supporting info if not in test scenario
-                if (!isTestScenario && requestDto.ClaimDto.SupportingInfos.Count > 0)
+                if (!isSandbox && requestDto.ClaimDto.SupportingInfos.Count > 0)
                 {
                     foreach (var supportingInfo in requestDto.ClaimDto.SupportingInfos)
                     {
@@ -633,7 +622,7 @@ namespace FHIRPackage.Services
                     }
                 }
 
-                if (!isTestScenario && requestDto.ClaimDto.SupportingInfos.Count > 1)
+                if (!isSandbox && requestDto.ClaimDto.SupportingInfos.Count > 1)
                 {
                     foreach (var supportingInfo in requestDto.ClaimDto.SupportingInfos)
                     {
@@ -657,8 +646,8 @@ namespace FHIRPackage.Services
                    .SetMetaProfile("http://dhamani.om/fhir/om/dhamani-fs/StructureDefinition/institutional-claim|1.0.0")
                    .SetStatus(FinancialResourceStatusCodes.Active)
                    .SetIdentifier($"http://{provider.Identifier.FirstOrDefault()?.Value}.dhamani.om/identifier/Claim", claimId)
-                   .SetType(claimResopnse.Type.Coding.FirstOrDefault()?.System, ClaimType.Institutional.ToString().ToLower(), ClaimType.Institutional.ToString())
-                   .SetSubType(claimResopnse.SubType.Coding.FirstOrDefault()?.System, claimResopnse.SubType.Coding.FirstOrDefault()?.Code, claimResopnse.SubType.Text)
+                   .SetType(claimResponse.Type.Coding.FirstOrDefault()?.System, ClaimType.Institutional.ToString().ToLower(), ClaimType.Institutional.ToString())
+                   .SetSubType(claimResponse.SubType.Coding.FirstOrDefault()?.System, claimResponse.SubType.Coding.FirstOrDefault()?.Code, claimResponse.SubType.Text)
                    .SetUse(ClaimUseCode.Claim)
                    .SetPatient($"http://{provider.Identifier.FirstOrDefault()?.Value}.dhamani.om/Patient/{patientId}")
                    .SetCreated(DateTime.Now)
@@ -672,7 +661,7 @@ namespace FHIRPackage.Services
                        new CareTeamDto
                        {
                            Sequence = 1,
-                           ProviderReference = $"http://{requestDto.Provider.GetLicenseNumber(dsettings)}.dhamani.om/Practitioner/{createdPractitioner.Id}",
+                           ProviderReference = $"http://{requestDto.Provider.GetLicenseNumber(dhamaniSetting)}.dhamani.om/Practitioner/{createdPractitioner.Id}",
                            RoleSystem = "http://dhamani.om/terminology/CodeSystem/practitioner-role",
                            RoleCode = "T13",
                            QualificationSystem = "http://dhamani.om/terminology/CodeSystem/practice-codes",
@@ -717,7 +706,7 @@ namespace FHIRPackage.Services
                 var newCreatedClaim = await _fhirClient.CreateAsync(newBundle);
 
 
-                var claimId1 = newCreatedClaim.Id;
+                var createdClaimId = newCreatedClaim.Id;
 
                 // Remove versionId from newCreatedClaim.Meta
                 if (newCreatedClaim.Meta != null)
@@ -780,9 +769,9 @@ namespace FHIRPackage.Services
                     }
                 }
 
-                var updatedbundle = new ClaimRequestBundleBuilder();
-                    updatedbundle.AddMessageHeader(claimId1, provider.Identifier.FirstOrDefault()?.Value ?? "", requestDto.Insurer.GetLicenseNumber(dsettings), requestDto.Insurer.GetName(), provider.Name);
-                    updatedbundle.AddClaim(newCreatedClaim, provider.Identifier.FirstOrDefault()?.Value ?? "");
+                var claimRequestBundleBuilder = new ClaimRequestBundleBuilder();
+                    claimRequestBundleBuilder.AddMessageHeader(createdClaimId, provider.Identifier.FirstOrDefault()?.Value ?? "", requestDto.Insurer.GetLicenseNumber(dhamaniSetting), requestDto.Insurer.GetName(), provider.Name);
+                    claimRequestBundleBuilder.AddClaim(newCreatedClaim, provider.Identifier.FirstOrDefault()?.Value ?? "");
                  
                     // Add Policy Holder Organization only if it exists
                 if (coverage?.PolicyHolder?.Reference != null)
@@ -794,7 +783,7 @@ namespace FHIRPackage.Services
                         var originalReference = coverage.PolicyHolder.Reference;
                         var updatedReference = originalReference.Replace(
                             "http://betaoman-middleware.mednet-global.com/fhir",
-                            $"http://{requestDto.Provider.GetLicenseNumber(dsettings)}.dhamani.om"
+                            $"http://{requestDto.Provider.GetLicenseNumber(dhamaniSetting)}.dhamani.om"
                         );
                         coverage.PolicyHolder.Reference = updatedReference;
                     }
@@ -816,7 +805,7 @@ namespace FHIRPackage.Services
                             new Identifier
                             {
                                 System = "http://dhamani.om/license/payer-license",
-                                Value = requestDto.Insurer.GetLicenseNumber(dsettings)
+                                Value = requestDto.Insurer.GetLicenseNumber(dhamaniSetting)
                             }
                         };
                         }
@@ -829,12 +818,12 @@ namespace FHIRPackage.Services
                                 policyHolderOrg.Identifier.Add(new Identifier
                                 {
                                     System = "http://dhamani.om/license/payer-license",
-                                    Value = requestDto.Insurer.GetLicenseNumber(dsettings)
+                                    Value = requestDto.Insurer.GetLicenseNumber(dhamaniSetting)
                                 });
                             }
                             else
                             {
-                                identifier.Value = requestDto.Insurer.GetLicenseNumber(dsettings);
+                                identifier.Value = requestDto.Insurer.GetLicenseNumber(dhamaniSetting);
                             }
                         }
                         if (policyHolderOrg.Type == null || !policyHolderOrg.Type.Any())
@@ -880,49 +869,49 @@ namespace FHIRPackage.Services
                     if (policyHolderOrg != null)
                     {
                       
-                        var policyholder = nestedBundle.Entry
+                        var policyHolderEntry = nestedBundle.Entry
                             .FirstOrDefault(entry => entry.FullUrl.Contains(policyHolderId));
                         
-                        if (policyholder != null)
+                        if (policyHolderEntry != null)
                         {
-                            var originalreferenceentry = policyholder.FullUrl;
-                            var updatedrefrenceEntry = originalreferenceentry.Replace(
+                            var originalFullUrl = policyHolderEntry.FullUrl;
+                            var updatedFullUrl = originalFullUrl.Replace(
                                 "http://betaoman-middleware.mednet-global.com",
-                                $"http://{requestDto.Provider.GetLicenseNumber(dsettings)}.dhamani.om"
+                                $"http://{requestDto.Provider.GetLicenseNumber(dhamaniSetting)}.dhamani.om"
                             );
-                            policyholder.FullUrl = updatedrefrenceEntry;
+                            policyHolderEntry.FullUrl = updatedFullUrl;
                         }
                     }
 
                     // Add the policy holder organization and related entries to the bundle
-                    updatedbundle.AddPolicyHolderOrganization(policyHolderId, policyHolderOrg, requestDto.Provider.GetLicenseNumber(dsettings));
+                    claimRequestBundleBuilder.AddPolicyHolderOrganization(policyHolderId, policyHolderOrg, requestDto.Provider.GetLicenseNumber(dhamaniSetting));
                 }
 
                     // Add other resources to the bundle
-                    updatedbundle.AddPatient(patient.Id, patient, provider.Identifier.FirstOrDefault()?.Value ?? "");
-                    updatedbundle.AddProviderOrganization(provider.Id, provider, provider.Identifier.FirstOrDefault()?.Value ?? "");
-                    updatedbundle.AddInsurerOrganization(insurer.Id, insurer, provider.Identifier.FirstOrDefault()?.Value ?? "");
+                    claimRequestBundleBuilder.AddPatient(patient.Id, patient, provider.Identifier.FirstOrDefault()?.Value ?? "");
+                    claimRequestBundleBuilder.AddProviderOrganization(provider.Id, provider, provider.Identifier.FirstOrDefault()?.Value ?? "");
+                    claimRequestBundleBuilder.AddInsurerOrganization(insurer.Id, insurer, provider.Identifier.FirstOrDefault()?.Value ?? "");
                     if (coverage != null)
                     {
-                        updatedbundle.AddCoverage(coverage.Id, coverage, provider.Identifier.FirstOrDefault()?.Value ?? "");
+                        claimRequestBundleBuilder.AddCoverage(coverage.Id, coverage, provider.Identifier.FirstOrDefault()?.Value ?? "");
                     }
                     if (encounter != null)
                     {
-                        updatedbundle.AddEncounter(encounter.Id, encounter, provider.Identifier.FirstOrDefault()?.Value ?? "");
+                        claimRequestBundleBuilder.AddEncounter(encounter.Id, encounter, provider.Identifier.FirstOrDefault()?.Value ?? "");
                     }
 
                     if (practitioner != null)
                     {
-                        updatedbundle.AddPractitioner(createdPractitioner.Id, createdPractitioner, provider.Identifier.FirstOrDefault()?.Value ?? "");
+                        claimRequestBundleBuilder.AddPractitioner(createdPractitioner.Id, createdPractitioner, provider.Identifier.FirstOrDefault()?.Value ?? "");
                     }
 
                     // Build the final bundle
-                    var updatedBundle = updatedbundle.Build();
+                    var claimRequestBundle = claimRequestBundleBuilder.Build();
 
                 return new BundleResponseDto
                 {
                     IsSuccess = true,
-                    Data = updatedBundle
+                    Data = claimRequestBundle
                 };
             }
             catch (Exception)
@@ -990,7 +979,7 @@ namespace FHIRPackage.Services
         {
             try
             {
-                // Step 1: Retrieve the last ClaimRequestRespose based on claimResponseId
+                // Retrieve the last ClaimRequestRespose based on claimResponseId
                 var lastClaimRequestResponse = await _context.ClaimRequestResposes
                     .OrderByDescending(c => c.Id)
                     .FirstOrDefaultAsync(x => x.claimResponseId == claimResponseId);
@@ -1028,14 +1017,14 @@ namespace FHIRPackage.Services
 
                 // Convert the JToken to JSON string
                 string providerJson = preAuthProvider.ToString();
-                string insuererJson = preAuthInsurer.ToString();
+                string insurerJson = preAuthInsurer.ToString();
 
                 var parser = new FhirJsonParser();
                 try
                 {
                     var organizationResourceProvider = parser.Parse<Organization>(providerJson);
 
-                    var organizationResourceInsurer = parser.Parse<Organization>(insuererJson);
+                    var organizationResourceInsurer = parser.Parse<Organization>(insurerJson);
 
                     var identifier = organizationResourceInsurer.Identifier.FirstOrDefault(id => id.System == "http://dhamani.om/license/payer-license");
 
@@ -1058,7 +1047,7 @@ namespace FHIRPackage.Services
 
                     var taskId = Guid.NewGuid().ToString();
                     // Create the Task using TaskBuilder
-                    var updatedTask = new TaskBuilder(taskId)
+                    var pollTask = new TaskBuilder(taskId)
                         .SetIdentifier(
                             system: $"http://{providerIdentifier}.dhamani.om/identifier/Task",
                             value: taskId,
@@ -1078,19 +1067,17 @@ namespace FHIRPackage.Services
                         .Build();
 
                     // Send the Task to the FHIR server
-                    var createdTask = await _fhirClient.CreateAsync(updatedTask);
+                    var createdTask = await _fhirClient.CreateAsync(pollTask);
 
                     var taskID = createdTask.Id;
 
-                    var fetchedTask = createdTask;
-
-                    if (fetchedTask == null)
+                    if (createdTask == null)
                     {
                         throw new InvalidOperationException($"Task with ID {taskID} not found.");
                     }
 
                     // Update the period parameter
-                    foreach (var input in fetchedTask.Input)
+                    foreach (var input in createdTask.Input)
                     {
                         if (input.Type?.Coding?.Any(coding => coding.Code == "period") == true)
                         {
@@ -1100,9 +1087,9 @@ namespace FHIRPackage.Services
 
                     // Ensure the Task has the correct identifier
                     bool identifierUpdated = false;
-                    foreach (var taskIdentifier in fetchedTask.Identifier)
+                    foreach (var taskIdentifier in createdTask.Identifier)
                     {
-                        if (taskIdentifier.System == $"http://{providerIdentifier}.dhamani.om/identifier/Task" && taskIdentifier.Value != fetchedTask.Id)
+                        if (taskIdentifier.System == $"http://{providerIdentifier}.dhamani.om/identifier/Task" && taskIdentifier.Value != createdTask.Id)
                         {
                             identifierUpdated = true;
 
@@ -1112,22 +1099,22 @@ namespace FHIRPackage.Services
 
                     if (identifierUpdated)
                     {
-                        fetchedTask.Identifier.Clear();
-                        fetchedTask.Identifier.Add(new Identifier
+                        createdTask.Identifier.Clear();
+                        createdTask.Identifier.Add(new Identifier
                         {
                             System = $"http://{providerIdentifier}.dhamani.om/identifier/Task",
-                            Value = fetchedTask.Id,
+                            Value = createdTask.Id,
                             Use = Identifier.IdentifierUse.Official
                         });
 
-                        fetchedTask = await _fhirClient.UpdateAsync(fetchedTask);
+                        createdTask = await _fhirClient.UpdateAsync(createdTask);
                     }
 
-                    // Remove versionId from fetchedTask.Meta
-                    if (fetchedTask.Meta != null)
+                    // Remove versionId from createdTask.Meta
+                    if (createdTask.Meta != null)
                     {
-                        fetchedTask.Meta.VersionId = null;
-                        fetchedTask.Meta.LastUpdated = null;
+                        createdTask.Meta.VersionId = null;
+                        createdTask.Meta.LastUpdated = null;
                     }
 
                     // Specify the Task to include in the Bundle
@@ -1141,10 +1128,10 @@ namespace FHIRPackage.Services
                            "https://ah.stg.dhamani.om/integrator/$process-message",
                            "http://dhamani.om/license/dhamani",
                            "dhamani",
-                           $"http://{providerIdentifier}.dhamani.om/Task/{fetchedTask.Id}",
+                           $"http://{providerIdentifier}.dhamani.om/Task/{createdTask.Id}",
                            providerIdentifier
                        )
-                        .AddTask(fetchedTask, providerIdentifier)
+                        .AddTask(createdTask, providerIdentifier)
                         .AddOrganization(organizationResourceProvider, providerIdentifier)
                         .AddOrganization(organizationResourceInsurer, providerIdentifier)
                         .Build();
@@ -1153,9 +1140,9 @@ namespace FHIRPackage.Services
                     var pollRequestBundleJson = await _fhirBundleService.SerializeBundleToJsonAsync(pollRequestBundle);
 
                     // Send the bundle to the $process-message endpoint
-                    var PollResponse = await _fhirBundleService.SendBundleAsync(pollRequestBundleJson);
+                    var pollResponse = await _fhirBundleService.SendBundleAsync(pollRequestBundleJson);
 
-                    var pollResponseContent = await PollResponse.Content.ReadAsStringAsync();
+                    var pollResponseContent = await pollResponse.Content.ReadAsStringAsync();
 
                     var pollResponseData = parser.Parse<Bundle>(pollResponseContent);
 
@@ -1198,9 +1185,7 @@ namespace FHIRPackage.Services
 
             foreach (var item in claimResponse.Item)
             {
-                // Serialize the full item to a string
                 var serializer = new FhirJsonSerializer();
-                string itemString = serializer.SerializeToString(item);
 
 
                 // Extract the relevant extension from the item
@@ -1220,7 +1205,7 @@ namespace FHIRPackage.Services
                     if (claimItem != null)
                     {
                         // Populate properties from the database
-                        var adj = new ClaimItemDto
+                        var claimItemDto = new ClaimItemDto
                         {
                             Sequence = claimItem.Sequence,
                             NetValue = item.Adjudication?.FirstOrDefault(a => a.Category?.Coding?.Any(c => c.Code == "benefit") ?? false)?.Amount?.Value ?? default,
@@ -1255,7 +1240,7 @@ namespace FHIRPackage.Services
                             AdjudicationOutcome = adjudicationOutcomeExtensionString // Store the serialized extension string
                         };
 
-                        claimItems.Items.Add(adj);
+                        claimItems.Items.Add(claimItemDto);
                     }
                 }
             }

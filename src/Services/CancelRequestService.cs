@@ -87,8 +87,8 @@ namespace FHIRPackage.Services
 
             var createdTask = await _fhirClient.CreateAsync(task);
 
-            // Step 15. Create a MessageHeader resource for cancel request $process-message
-            var pollRequestBundle = new CancelRequestBundleBuilder()
+            // Create a MessageHeader resource for cancel request $process-message
+            var cancelRequestBundle = new CancelRequestBundleBuilder()
                 .SetId(Guid.NewGuid().ToString())
 
                 // MessageHeader Stuff
@@ -107,11 +107,11 @@ namespace FHIRPackage.Services
                 .Build();
 
 
-            var pollRequestJson = await _fhirBundleService.SerializeBundleToJsonAsync(pollRequestBundle);
+            var cancelRequestJson = await _fhirBundleService.SerializeBundleToJsonAsync(cancelRequestBundle);
 
-            // Step 17. Send the Poll Request Bundle and get the response
-            var pollResponse = await _fhirBundleService.SendBundleAsync(pollRequestJson);
-            var responseContent = await pollResponse.Content.ReadAsStringAsync();
+            // Send the Cancel Request Bundle and get the response
+            var cancelResponse = await _fhirBundleService.SendBundleAsync(cancelRequestJson);
+            var responseContent = await cancelResponse.Content.ReadAsStringAsync();
             var responseData = parser.Parse<Bundle>(responseContent);
 
 

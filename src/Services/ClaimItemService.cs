@@ -55,9 +55,6 @@ namespace FHIRPackage.Services
         }
         public async Task<BundleResponseDto> GetPollResponseItems(string authIdBuilder)
         {
-            var pollResponsetest = await _context.PollResponses
-                .FirstOrDefaultAsync(x => x.AuthIdBuilder == authIdBuilder);
-
             // Fetch the PollResponse with its items
             var pollResponse = await _context.PollResponses
                 .Include(x => x.Items)

@@ -331,14 +331,14 @@ namespace FHIRPackage.Services
                     }
                     else
                     {
-                        var SimpilifiedData = ExtractSimplifiedResponse(responseData);
+                        var simplifiedData = ExtractSimplifiedResponse(responseData);
                         return new BundleResponseDto
                         {
                             IsSuccess = true,
                             Message = "Eligibility request processed successfully: " + dispositionMessage,
                             Errors = null,
                             Data = responseData,
-                            SimplifiedResponse = SimpilifiedData
+                            SimplifiedResponse = simplifiedData
                         };
                     }
                 }

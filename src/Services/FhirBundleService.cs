@@ -669,9 +669,6 @@ namespace FHIRPackage.Services
                 var encounter = await _fhirDataService.GetEncounter(encounterId);
                 var practitioner = await _fhirDataService.GetPractitioner(practitionerId);
 
-                var serializer1 = new FhirJsonSerializer();
-                string practitionerJson1 = serializer1.SerializeToString(practitioner);
-
                 practitioner.Identifier.Clear();
 
                 var existingLicenseIdentifier = practitioner.Identifier

@@ -94,7 +94,7 @@ namespace FHIRPackage.Services
             // Past the highest numeric id as well, so that an id freed by a deletion is not given again
             int maxId = Math.Max(1000 + totalResources, bundle.Entry.Select(e => int.TryParse(e.Resource?.Id, out var id) ? id + 1 : 0).DefaultIfEmpty(0).Max());
 
-            return (maxId).ToString();
+            return maxId.ToString();
         }
 
         public async Task<ProcessMessageResponseDto> CreateAsync(string url, object body)

@@ -13,7 +13,7 @@ namespace FHIRPackage.Services
             var parser = new FhirJsonParser();
             var bundle = parser.Parse<Bundle>(jsonResponse);
 
-            var coverageEligibilityResponse = bundle.Entry.Select(entry => (Resource)entry.Resource)
+            var coverageEligibilityResponse = bundle.Entry.Select(entry => entry.Resource)
                                        .OfType<CoverageEligibilityResponse>()
                                        .FirstOrDefault();
 

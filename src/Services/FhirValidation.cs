@@ -17,8 +17,7 @@ namespace FHIRPackage.Services
 		public void ValidateResource(Resource resource)
 		{
 			// Validate the resource
-			var validator = Validator;
-			var outcome = validator.Validate(resource);
+			var outcome = Validator.Validate(resource);
 
 			// Check if validation was successful
 			if (outcome.Success == true)

@@ -65,8 +65,8 @@ namespace FHIRPackage.ModelsBuilder
         
         public ClaimBuilder SetCreated(DateTimeOffset createdDate)
         {
-            string dateWithoutMilliseconds = createdDate.ToString("yyyy-MM-ddTHH:mm:ss.fffK");
-            _claim.Created = dateWithoutMilliseconds;
+            string formattedDate = createdDate.ToString("yyyy-MM-ddTHH:mm:ss.fffK");
+            _claim.Created = formattedDate;
             return this;
         }
 
@@ -442,11 +442,11 @@ namespace FHIRPackage.ModelsBuilder
                             new Coding { System = item.PayerCodeSystem, Code = item.PayerCode, Display = item.PayerDisplay }
                             }
                         },
-                        Factor = (decimal)item.Factor,
+                        Factor = item.Factor,
                         Serviced = new Date(item.ServicedDate.ToString("yyyy-MM-dd")),
                         Quantity = new Quantity
                         {
-                            Value = (decimal?)item.QuantityValue,
+                            Value = item.QuantityValue,
                             Unit = item.QuantityUnit,
                             System = item.QuantitySystem,
                             Code = item.QuantityCode
@@ -477,11 +477,11 @@ namespace FHIRPackage.ModelsBuilder
                                 new Coding { System = item.PayerCodeSystem, Code = item.PayerCode, Display = item.PayerDisplay }
                             }.Where(coding => coding.Code != null).ToList()
                         },
-                        Factor = (decimal)item.Factor,
+                        Factor = item.Factor,
                         Serviced = new Date(item.ServicedDate.ToString("yyyy-MM-dd")),
                         Quantity = new Quantity
                         {
-                            Value = (decimal?)item.QuantityValue,
+                            Value = item.QuantityValue,
                             Unit = item.QuantityUnit,
                             System = item.QuantitySystem,
                             Code = item.QuantityCode

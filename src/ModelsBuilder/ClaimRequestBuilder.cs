@@ -62,35 +62,35 @@ namespace FHIRPackage.ModelsBuilder
             return this;
         }
 
-        // 1. Set Claim Type
+        // Set Claim Type
         public ClaimRequestBuilder SetType(string system, string code, string display)
         {
             _claim.Type = new CodeableConcept(system, code, display);
             return this;
         }
 
-        // 2. Set SubType
+        // Set SubType
         public ClaimRequestBuilder SetSubType(string system, string code, string display)
         {
             _claim.SubType = new CodeableConcept(system, code, display);
             return this;
         }
 
-        // 3. Set Use
+        // Set Use
         public ClaimRequestBuilder SetUse(ClaimUseCode use)
         {
             _claim.Use = use;
             return this;
         }
 
-        // 4. Set Patient Reference
+        // Set Patient Reference
         public ClaimRequestBuilder SetPatient(string patientReference)
         {
             _claim.Patient = new ResourceReference(patientReference);
             return this;
         }
 
-        // 5. Set Creation Date
+        // Set Creation Date
         public ClaimRequestBuilder SetCreated(DateTimeOffset createdDate)
         {
             string formattedDate = createdDate.ToString("yyyy-MM-dd");
@@ -98,14 +98,14 @@ namespace FHIRPackage.ModelsBuilder
             return this;
         }
 
-        // 6. Set Insurer Reference
+        // Set Insurer Reference
         public ClaimRequestBuilder SetInsurer(string insurerReference)
         {
             _claim.Insurer = new ResourceReference(insurerReference);
             return this;
         }
 
-        // 7. Set Provider Reference
+        // Set Provider Reference
         public ClaimRequestBuilder SetProvider(string providerReference)
         {
             _claim.Provider = new ResourceReference(providerReference);
@@ -113,7 +113,7 @@ namespace FHIRPackage.ModelsBuilder
             return this;
         }
 
-        // 8. Set Priority
+        // Set Priority
         public ClaimRequestBuilder SetPriority(string system, string code, string display)
         {
             _claim.Priority = new CodeableConcept(system, code, display);
@@ -121,7 +121,7 @@ namespace FHIRPackage.ModelsBuilder
             return this;
         }
 
-        // 9. Set Payee Type
+        // Set Payee Type
         public ClaimRequestBuilder SetPayee(string system, string code, string display)
         {
             _claim.Payee = new Claim.PayeeComponent
@@ -131,7 +131,7 @@ namespace FHIRPackage.ModelsBuilder
             return this;
         }
 
-        // 10. Add PriorAuth+Response Extension
+        // Add PriorAuth+Response Extension
         public ClaimRequestBuilder AddPriorAuthResponseExtension(string system, string value)
         {
             if (_claim.Extension == null)
@@ -154,7 +154,7 @@ namespace FHIRPackage.ModelsBuilder
             return this;
         }
 
-        // 11. Set Billable Period
+        // Set Billable Period
         public ClaimRequestBuilder SetBillablePeriod(DateTime start, DateTime end)
         {
             _claim.BillablePeriod = new Period
@@ -165,7 +165,7 @@ namespace FHIRPackage.ModelsBuilder
             return this;
         }
 
-        // 12. Add Body Site Coding
+        // Add Body Site Coding
         public ClaimRequestBuilder AddBodySite(string system, string code, string display)
         {
             if (_claim.Item == null)
@@ -180,7 +180,7 @@ namespace FHIRPackage.ModelsBuilder
             return this;
         }
 
-        // 13. Add Sub Site Coding
+        // Add Sub Site Coding
         public ClaimRequestBuilder AddSubSite(string system, string code, string display)
         {
             if (_claim.Item == null)
@@ -198,7 +198,7 @@ namespace FHIRPackage.ModelsBuilder
             return this;
         }
 
-        // 14. Add Related Claim
+        // Add Related Claim
         public ClaimRequestBuilder AddRelatedClaim(string relationshipSystem, string relationshipCode,
                                                    string relationshipDisplay, string referenceSystem,
                                                    string referenceValue)
@@ -222,7 +222,7 @@ namespace FHIRPackage.ModelsBuilder
 
         }
 
-        // 15. Add CareTeam (with multiple providers)
+        // Add CareTeam (with multiple providers)
         public ClaimRequestBuilder AddCareTeams(List<CareTeamDto> careTeams)
         {
             if (_claim.CareTeam == null)
@@ -257,7 +257,7 @@ namespace FHIRPackage.ModelsBuilder
             return this;
         }
 
-        // 16. Add Supporting Info
+        // Add Supporting Info
         public ClaimRequestBuilder AddSupportingInfos(List<SupportingInfoDto> supportingInfos)
         {
             if (_claim.SupportingInfo == null)
@@ -325,7 +325,7 @@ namespace FHIRPackage.ModelsBuilder
             return this;
         }
 
-        /// 17. Add Diagnosis
+        /// Add Diagnosis
         public ClaimRequestBuilder AddDiagnoses(List<DiagnosisDto> diagnoses, bool isInstitutional)
         {
             if (_claim.Diagnosis == null)
@@ -379,7 +379,7 @@ namespace FHIRPackage.ModelsBuilder
             return this;
         }
 
-        /// 18. Add Insurances
+        /// Add Insurances
         public ClaimRequestBuilder AddInsurances(List<InsuranceDto> insurances)
         {
             if (_claim.Insurance == null)
@@ -406,46 +406,46 @@ namespace FHIRPackage.ModelsBuilder
             if (_claim.Item == null)
                 _claim.Item = new List<Claim.ItemComponent>();
 
-            foreach (var daimitem in claimItems.Items)
+            foreach (var itemDto in claimItems.Items)
             {
                 var item = new Claim.ItemComponent
                 {
-                    Sequence = daimitem.Sequence,
+                    Sequence = itemDto.Sequence,
                     ProductOrService = new CodeableConcept
                     {
                         Coding = new List<Coding>
                         {
                               new Coding {
-                                System = daimitem.OslSystem,
-                                Code = daimitem.OslCode,
-                                Display = daimitem.OslDisplay,
+                                System = itemDto.OslSystem,
+                                Code = itemDto.OslCode,
+                                Display = itemDto.OslDisplay,
                             },
                             new Coding {
-                                System = daimitem.InternalCodeSystem,
-                                Code = daimitem.InternalCode,
-                                Display = daimitem.InternalDisplay,
+                                System = itemDto.InternalCodeSystem,
+                                Code = itemDto.InternalCode,
+                                Display = itemDto.InternalDisplay,
                             },
                             new Coding {
-                                System = daimitem.PayerCodeSystem,
-                                Code = daimitem.PayerCode,
-                                Display = daimitem.PayerDisplay,
+                                System = itemDto.PayerCodeSystem,
+                                Code = itemDto.PayerCode,
+                                Display = itemDto.PayerDisplay,
                             }
                         }
                     },
-                    Factor = (decimal?)daimitem.Factor,
-                    Serviced = new Date(daimitem.ServicedDate.ToString("yyyy-MM-dd")),
+                    Factor = itemDto.Factor,
+                    Serviced = new Date(itemDto.ServicedDate.ToString("yyyy-MM-dd")),
                     Quantity = new Quantity
                     {
-                        Value = daimitem.QuantityValue ?? null
+                        Value = itemDto.QuantityValue
                     },
                     UnitPrice = new Money
                     {
-                        Value = daimitem.UnitPriceValue,
+                        Value = itemDto.UnitPriceValue,
                         Currency = Money.Currencies.OMR
                     },
                     Net = new Money
                     {
-                        Value = daimitem.UnitPriceValue * (daimitem.QuantityValue ?? 1) * daimitem.Factor,
+                        Value = itemDto.UnitPriceValue * (itemDto.QuantityValue ?? 1) * itemDto.Factor,
                         Currency = Money.Currencies.OMR
                     },
                     CareTeamSequence = CareTeamSequences,
@@ -461,7 +461,7 @@ namespace FHIRPackage.ModelsBuilder
                                      Url = "http://dhamani.om/fhir/om/dhamani-fs/StructureDefinition/extension-tax",
                                      Value = new Money
                                      {
-                                         Value = daimitem.TaxValue,
+                                         Value = itemDto.TaxValue,
                                          Currency = Money.Currencies.OMR
                                      }
                                  },
@@ -470,7 +470,7 @@ namespace FHIRPackage.ModelsBuilder
                                      Url = "http://dhamani.om/fhir/om/dhamani-fs/StructureDefinition/extension-patient-share",
                                      Value = new Money
                                      {
-                                         Value = daimitem.PatientShareValue,
+                                         Value = itemDto.PatientShareValue,
                                          Currency = Money.Currencies.OMR
                                      }
                                  },
@@ -479,7 +479,7 @@ namespace FHIRPackage.ModelsBuilder
                                      Url = "http://dhamani.om/fhir/om/dhamani-fs/StructureDefinition/extension-payer-share",
                                      Value = new Money
                                      {
-                                         Value = (daimitem.UnitPriceValue - daimitem.PatientShareValue),
+                                         Value = (itemDto.UnitPriceValue - itemDto.PatientShareValue),
                                          Currency = Money.Currencies.OMR
                                      }
                                  }

@@ -28,7 +28,7 @@ namespace FHIRPackage.ModelsBuilder
 
         }
 
-        public ClaimRequestBundleBuilder AddMessageHeader(string claimId,string providerLicense,string insuranceLicense,string insuranceName,string provideName)
+        public ClaimRequestBundleBuilder AddMessageHeader(string claimId,string providerLicense,string insuranceLicense,string insuranceName,string providerName)
         {
             var messageHeaderId = Guid.NewGuid().ToString();
              var messageHeader = new MessageHeader
@@ -67,7 +67,7 @@ namespace FHIRPackage.ModelsBuilder
                         System = "http://dhamani.om/license/provider-license",
                         Value = providerLicense
                     },
-                    Display = provideName
+                    Display = providerName
                 },
                 Source = new MessageHeader.MessageSourceComponent
                 {

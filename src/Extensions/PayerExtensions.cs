@@ -1,5 +1,5 @@
 using FHIRPackage.Enums;
-using FHIRPackage.DbContexts; // Added for DhamaniSetting
+using FHIRPackage.DbContexts;
 
 namespace FHIRPackage.Extensions;
 
@@ -23,8 +23,8 @@ public static class PayerExtensions
             throw new ArgumentException($"Dhamani setting not found for insurer {payer}");
         }
 
-        bool Sandbox=dhamaniSetting.IsSandbox;
-        if (Sandbox)
+        var isSandbox = dhamaniSetting.IsSandbox;
+        if (isSandbox)
         {
             return payer switch
             {

@@ -1,5 +1,5 @@
 using FHIRPackage.Enums;
-using FHIRPackage.DbContexts; // Added for DhamaniSetting
+using FHIRPackage.DbContexts;
 
 namespace FHIRPackage.Extensions
 {
@@ -20,9 +20,9 @@ namespace FHIRPackage.Extensions
                 throw new ArgumentException($"Dhamani setting not found for provider {provider}");
             }  
 
-            bool Sandbox=dhamaniSetting.IsSandbox;
+            var isSandbox = dhamaniSetting.IsSandbox;
 
-            if (Sandbox)
+            if (isSandbox)
             {
                 return provider switch
                 {

@@ -687,7 +687,7 @@ namespace FHIRPackage.Services
                 var newBundle = claimBuilder
                     .AddInsurances(insurances)
                     .AddItems(items)
-                    .SetTotal(items.Items.Sum(i => (i.UnitPriceValue * (i.QuantityValue != null && i.QuantityValue > 0 ? (decimal)i.QuantityValue.Value : decimal.One))))
+                    .SetTotal(items.Items.Sum(i => (i.UnitPriceValue * (i.QuantityValue != null && i.QuantityValue > 0 ? i.QuantityValue.Value : decimal.One))))
                     .AddBenefitExtension(new Money
                     {
                         Value = items.Items.Sum(i => i.BenefitAmount),

@@ -441,7 +441,7 @@ namespace FHIRPackage.Services
             var claimRequestIdentifier = $"{requestDto.ClinicCodePreFix}-ATH-{DateTime.Now.Year}-" + Guid.NewGuid().ToString().Replace("-", "");
             var claimResourceIdentifier = $"{requestDto.ClinicCodePreFix}-ATH-{DateTime.Now.Year}-" + Guid.NewGuid().ToString().Replace("-", "");
 
-            var totalAmounts = Math.Round((decimal)requestDto.ClaimItems.Items.Sum(item => item.NetValue * (item.QuantityValue > 0 ? (decimal)item.QuantityValue : 1)), 5);
+            var totalAmounts = Math.Round(requestDto.ClaimItems.Items.Sum(item => item.NetValue * (item.QuantityValue > 0 ? (decimal)item.QuantityValue : 1)), 5);
 
             var dhamaniSetting = await _context.DhamaniSettings.FirstOrDefaultAsync(x => x.IsActive == true);
             var isSandbox = true;

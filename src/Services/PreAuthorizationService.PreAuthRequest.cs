@@ -141,8 +141,8 @@ namespace FHIRPackage.Services
 
             var providerResourceId = ProviderResource.Id;
 
-            var eligibilityResponseEntry = EligibilityResponseEntry?.Resource as Hl7.Fhir.Model.CoverageEligibilityResponse;
-            var coverageEligibilityResponseIdentifier = eligibilityResponseEntry?.Identifier.FirstOrDefault();
+            var eligibilityResponseResource = EligibilityResponseEntry?.Resource as Hl7.Fhir.Model.CoverageEligibilityResponse;
+            var coverageEligibilityResponseIdentifier = eligibilityResponseResource?.Identifier.FirstOrDefault();
             if (coverageEligibilityResponseIdentifier == null || string.IsNullOrEmpty(coverageEligibilityResponseIdentifier.Value) && string.IsNullOrEmpty(coverageEligibilityResponseIdentifier.System))
             {
                 var response = new BundleResponseDto
@@ -154,7 +154,7 @@ namespace FHIRPackage.Services
                 return response;
             }
 
-            var coverageElegibilitySystem = coverageEligibilityResponseIdentifier.System;
+            var coverageEligibilitySystem = coverageEligibilityResponseIdentifier.System;
             var coverageEligibilityValue = coverageEligibilityResponseIdentifier.Value;
 
             var practitionerId = Guid.NewGuid().ToString();
@@ -573,7 +573,7 @@ namespace FHIRPackage.Services
 
             .SetTotal(totalAmounts)
             .AddEncounterExtension($"http://{requestDto.ProviderDetails.License}.dhamani.om/Encounter/" + encounterResponse.Id)
-            .AddEligibilityResponseExtension(system: coverageElegibilitySystem, identifierValue: coverageEligibilityValue)
+            .AddEligibilityResponseExtension(system: coverageEligibilitySystem, identifierValue: coverageEligibilityValue)
 
             .AddPractitionerExtension(practitionerId: requestDto.PractitionarLicense, display: practitionerName ?? "Not found")
             .Build();
@@ -583,7 +583,7 @@ namespace FHIRPackage.Services
 
             string claimResourceId = createdClaim.Id;
 
-            var preauthRequestBundle = await _fhirBundleService.CreatePreAuthRequestBundle(
+            var preAuthRequestBundle = await _fhirBundleService.CreatePreAuthRequestBundle(
                 PatientResource,
                 coverage,
                 requestDto.ClinicCodePreFix,
@@ -602,7 +602,7 @@ namespace FHIRPackage.Services
 
                 );
 
-            var preAuthRequestBundleJson = await _fhirBundleService.SerializeBundleToJsonAsync(preauthRequestBundle);
+            var preAuthRequestBundleJson = await _fhirBundleService.SerializeBundleToJsonAsync(preAuthRequestBundle);
             var preAuthHttpResponse = await _fhirBundleService.SendBundleAsync(preAuthRequestBundleJson);
             var preAuthResponseJson = await preAuthHttpResponse.Content.ReadAsStringAsync();
 
@@ -661,7 +661,7 @@ namespace FHIRPackage.Services
 
                 preAuthResponseBundle = parser.Parse<Hl7.Fhir.Model.Bundle>(preAuthResponseJson);
 
-                var authIdBuilder = await saveBundleFromPreAuthResponse(requestDto.ClaimItems, coverageElegibilitySystem, coverageEligibilityValue, serializedBundle,
+                var authIdBuilder = await SaveBundleFromPreAuthResponse(requestDto.ClaimItems, coverageEligibilitySystem, coverageEligibilityValue, serializedBundle,
             preAuthResponseBundle, encounterResponseId, requestDto.ProviderDetails.License, requestDto.InsurerDetails.License, claimRequestIdentifier, preAuthResponseJson);
 
                 var finalResponse = new BundleResponseDto

@@ -455,7 +455,7 @@ namespace FHIRPackage.Services
         }
 
 
-        private async Task<string> saveBundleFromPreAuthResponse(ClaimItemsDto claimItems, string coverageEligibilityResponseSystem, string coverageEligibilityResponseValue, string CovarageElegibilityResponse, Bundle preAuthResponse, string encounterId, string providerLicense, string insurerLicense, string claimIdBuilder, string preAuthResponseContent)
+        private async Task<string> SaveBundleFromPreAuthResponse(ClaimItemsDto claimItems, string coverageEligibilityResponseSystem, string coverageEligibilityResponseValue, string CovarageElegibilityResponse, Bundle preAuthResponse, string encounterId, string providerLicense, string insurerLicense, string claimIdBuilder, string preAuthResponseContent)
         {
             var currentDateTime = DateTimeOffset.UtcNow;
 

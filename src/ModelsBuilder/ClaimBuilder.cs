@@ -426,79 +426,40 @@ namespace FHIRPackage.ModelsBuilder
 
             foreach (var item in claimItems.Items)
             {
-                var fhirItem = new Claim.ItemComponent();
-
-                if (item.OslCode != null && item.InternalCode != null && item.PayerCode != null)
+                // Each code that is given: OSL, internal and payer, or only some of them
+                var fhirItem = new Claim.ItemComponent
                 {
-                    fhirItem = new Claim.ItemComponent
+                    Sequence = item.Sequence,
+                    ProductOrService = new CodeableConcept
                     {
-                        Sequence = item.Sequence,
-                        ProductOrService = new CodeableConcept
+                        Coding = new List<Coding>
                         {
-                            Coding = new List<Coding>
-                            {
                             new Coding { System = item.OslSystem, Code = item.OslCode, Display = item.OslDisplay },
                             new Coding { System = item.InternalCodeSystem, Code = item.InternalCode, Display = item.InternalDisplay },
                             new Coding { System = item.PayerCodeSystem, Code = item.PayerCode, Display = item.PayerDisplay }
-                            }
-                        },
-                        Factor = item.Factor,
-                        Serviced = new Date(item.ServicedDate.ToString("yyyy-MM-dd")),
-                        Quantity = new Quantity
-                        {
-                            Value = item.QuantityValue,
-                            Unit = item.QuantityUnit,
-                            System = item.QuantitySystem,
-                            Code = item.QuantityCode
-                        },
-                        UnitPrice = new Money
-                        {
-                            Value = item.UnitPriceValue,
-                            Currency = Money.Currencies.OMR
-                        },
-                        Net = new Money
-                        {
-                            Value = item.NetValue,
-                            Currency = Money.Currencies.OMR
-                        },
-                        CareTeamSequence = item.CareTeamSequence
-                    };
-                }else  //dependent (internal code only), or any other set of codes: each code that is given
-                {
-                    fhirItem = new Claim.ItemComponent
+                        }.Where(coding => coding.Code != null).ToList()
+                    },
+                    Factor = item.Factor,
+                    Serviced = new Date(item.ServicedDate.ToString("yyyy-MM-dd")),
+                    Quantity = new Quantity
                     {
-                        Sequence = item.Sequence,
-                        ProductOrService = new CodeableConcept
-                        {
-                            Coding = new List<Coding>
-                            {
-                                new Coding { System = item.OslSystem, Code = item.OslCode, Display = item.OslDisplay },
-                                new Coding { System = item.InternalCodeSystem, Code = item.InternalCode, Display = item.InternalDisplay },
-                                new Coding { System = item.PayerCodeSystem, Code = item.PayerCode, Display = item.PayerDisplay }
-                            }.Where(coding => coding.Code != null).ToList()
-                        },
-                        Factor = item.Factor,
-                        Serviced = new Date(item.ServicedDate.ToString("yyyy-MM-dd")),
-                        Quantity = new Quantity
-                        {
-                            Value = item.QuantityValue,
-                            Unit = item.QuantityUnit,
-                            System = item.QuantitySystem,
-                            Code = item.QuantityCode
-                        },
-                        UnitPrice = new Money
-                        {
-                            Value = item.UnitPriceValue,
-                            Currency = Money.Currencies.OMR
-                        },
-                        Net = new Money
-                        {
-                            Value = item.NetValue,
-                            Currency = Money.Currencies.OMR
-                        },
-                        CareTeamSequence = item.CareTeamSequence
-                    };
-                }
+                        Value = item.QuantityValue,
+                        Unit = item.QuantityUnit,
+                        System = item.QuantitySystem,
+                        Code = item.QuantityCode
+                    },
+                    UnitPrice = new Money
+                    {
+                        Value = item.UnitPriceValue,
+                        Currency = Money.Currencies.OMR
+                    },
+                    Net = new Money
+                    {
+                        Value = item.NetValue,
+                        Currency = Money.Currencies.OMR
+                    },
+                    CareTeamSequence = item.CareTeamSequence
+                };
 
                 fhirItem.Extension.Add(new Extension
                 {

@@ -112,12 +112,12 @@ namespace FHIRPackage.Services
             // Send the Cancel Request Bundle and get the response
             var cancelResponse = await _fhirBundleService.SendBundleAsync(cancelRequestJson);
             var responseContent = await cancelResponse.Content.ReadAsStringAsync();
-            var responseData = parser.Parse<Bundle>(responseContent);
+            var responseData = cancelResponse.IsSuccessStatusCode ? parser.Parse<Bundle>(responseContent) : null;
 
 
             var response = new BundleResponseDto
             {
-                IsSuccess = true,
+                IsSuccess = cancelResponse.IsSuccessStatusCode,
                 SimplifiedResponse = responseContent,
                 Errors = null // Optional, can be a List<string> for more details
             };

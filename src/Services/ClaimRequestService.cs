@@ -165,7 +165,7 @@ namespace FHIRPackage.Services
                 var serializer = new FhirJsonSerializer();
 
                 // Serialize the Coverage object to JSON
-                var coverageJson = serializer.SerializeToString(coverage);
+                var coverageJson = coverage == null ? null : serializer.SerializeToString(coverage);
 
                 // Read the coverage details
                 if (coverage != null)
@@ -1280,7 +1280,8 @@ namespace FHIRPackage.Services
 
                     case "Organization":
                         var organization = (Organization)entry.Resource;
-                        simplifiedResponse.InsurerName = organization.Name;
+                        if (organization.Type.Any(t => t.Coding.Any(c => c.Code == "ins")))
+                            simplifiedResponse.InsurerName = organization.Name;
                         break;
 
                     case "SupportingInfo":
@@ -1331,7 +1332,7 @@ namespace FHIRPackage.Services
                         simplifiedResponse.ClaimResponse.Patient = claimResponse["patient"]?["reference"]?.ToString() ?? string.Empty;
 
                         // Extract claim items
-                        foreach (var item in claimResponse["item"])
+                        foreach (var item in claimResponse["item"] ?? new JArray())
                         {
                             var claimItem = new SimplifiedClaimRequestResponseDto.ClaimItemDto
                             {

@@ -38,16 +38,11 @@ namespace FHIRPackage.Services
                 }
 
                 if (requestDto == null)
-                    requestDto = new CoverageEligibilityRequestDto(requestDto.Provider, requestDto.Insurer);
-
-                Patient patient = await CreatePatientAsync(requestDto.PatientDetails, requestType);
-                Organization provider = await CreateOrganizationAsync(requestDto.ProviderDetails, false);
-                Organization insurer = await CreateOrganizationAsync(requestDto.InsurerDetails, true);
-                if (requestDto.IsTPA == true)
-                {
-                    insurer = await CreateOrganizationAsync(requestDto.PayerDetails, true);
-                }
-                requestDto.CoverageDto.PatientId = patient.Id;
+                    return new BundleResponseDto
+                    {
+                        IsSuccess = false,
+                        Message = "Eligibility request is required"
+                    };
 
                    if (requestType == EligibilityRequestType.MRValidation ||
                     requestType == EligibilityRequestType.MRValidationAndBenefits ||
@@ -63,6 +58,15 @@ namespace FHIRPackage.Services
                     }
                     requestDto.CoverageDto.IdentifierValue = requestDto.PatientDetails.PolicyNumber;
                 }
+
+                Patient patient = await CreatePatientAsync(requestDto.PatientDetails, requestType);
+                Organization provider = await CreateOrganizationAsync(requestDto.ProviderDetails, false);
+                Organization insurer = await CreateOrganizationAsync(requestDto.InsurerDetails, true);
+                if (requestDto.IsTPA == true)
+                {
+                    insurer = await CreateOrganizationAsync(requestDto.PayerDetails, true);
+                }
+                requestDto.CoverageDto.PatientId = patient.Id;
                 requestDto.CoverageDto.InsurerId = insurer.Id;
                 requestDto.CoverageDto.ProviderLicense = requestDto.ProviderDetails.License;
                 Coverage coverage = await CreateCoverageAsync(requestDto.CoverageDto);
@@ -310,7 +314,7 @@ namespace FHIRPackage.Services
                 };
             }
 
-            Bundle responseData = parser.Parse<Bundle>(responseContent);
+            Bundle responseData = response.IsSuccessStatusCode ? parser.Parse<Bundle>(responseContent) : null;
             if (response.IsSuccessStatusCode)
             {
                 var eligibilityResponse = responseData.Entry.Select(entry => entry.Resource).OfType<CoverageEligibilityResponse>().FirstOrDefault();

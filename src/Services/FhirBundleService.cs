@@ -766,7 +766,7 @@ namespace FHIRPackage.Services
             }
 
             HttpResponseMessage response = await _httpClient.SendAsync(httpRequestMessage);
-            System.Console.WriteLine("response: ", response);
+            System.Console.WriteLine("response: {0}", response);
 
             return response;
 
@@ -789,7 +789,7 @@ namespace FHIRPackage.Services
             var responseContent = await response.Content.ReadAsStringAsync();
 
             var responseParser = new FhirJsonParser();
-            var responseBundle = responseParser.Parse<Bundle>(responseContent);
+            var responseBundle = response.IsSuccessStatusCode ? responseParser.Parse<Bundle>(responseContent) : null;
 
             if (response.IsSuccessStatusCode)
             {

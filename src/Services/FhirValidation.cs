@@ -29,7 +29,7 @@ namespace FHIRPackage.Services
 				Console.WriteLine("Validation failed:");
 				foreach (var issue in outcome.Issue)
 				{
-					Console.WriteLine($"Severity: {issue.Severity}, Location: {issue.Location}, Details: {issue.Diagnostics}");
+					Console.WriteLine($"Severity: {issue.Severity}, Location: {string.Join(", ", issue.Location)}, Details: {issue.Diagnostics}");
 				}
 			}
 		}

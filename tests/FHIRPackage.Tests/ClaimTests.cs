@@ -55,6 +55,25 @@ public class ClaimTests
     }
 
     [Fact]
+    public async System.Threading.Tasks.Task ClaimPoll_OfAClaimWithoutItems_AnswersNoItems()
+    {
+        await using var host = await JobHost.StartAsync();
+        using var scope = host.Scope();
+        var claims = scope.ServiceProvider.GetRequiredService<IClaimRequestService>();
+        var request = JobHost.Request(scope.ServiceProvider);
+        request.ClaimItems.Items.Clear();
+        var authId = await PreAuthorizationTests.PreAuthorizeAsync(scope.ServiceProvider, request);
+        var claimResponseId = (string)(await scope.ServiceProvider.GetRequiredService<IPreAuthorization>().PreAuthorizationPoll("LICNS-00001", authId)).SimplifiedResponse;
+        var built = await claims.CreateClaimRequestAsync(claimResponseId, JobHost.Request(scope.ServiceProvider));
+        await claims.SendClaimRequest(built.Data, claimResponseId);
+
+        var polled = await claims.SendPollRequestAsync(claimResponseId);
+
+        Assert.Equal("complete", polled.ClaimResponse.Outcome);
+        Assert.Empty(polled.ClaimResponse.ClaimItems);
+    }
+
+    [Fact]
     public async System.Threading.Tasks.Task CreateClaimRequest_WithoutSupportingInfosOrDiagnoses_TakesTheSandboxDefaults()
     {
         await using var host = await JobHost.StartAsync();
@@ -144,5 +163,12 @@ public class ClaimTests
         Assert.Equal("There is no Claim Response.", (await scope.ServiceProvider.GetRequiredService<IPreAuthorization>().PreAuthorizationPoll("LICNS-00001", authId)).Message);
         Assert.False(unknown.IsSuccess);
         Assert.StartsWith("No data found", unknown.Message);
+
+        var context = scope.ServiceProvider.GetRequiredService<FHIRDbContext>();
+        (await context.DhamaniSettings.SingleAsync()).AccessKey = "";
+        await context.SaveChangesAsync();
+        var unauthorized = await cancel.CancelRequest(authId, Provider.GoldenMedicalCenter, Insurer.AXA, TaskReasonCode.NP);
+        Assert.False(unauthorized.IsSuccess);
+        Assert.Contains("OperationOutcome", (string)unauthorized.SimplifiedResponse);
     }
 }

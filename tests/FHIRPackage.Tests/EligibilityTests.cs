@@ -61,8 +61,11 @@ public class EligibilityTests
         var noCountry = await eligibility.HandleEligibilityRequestAsync(EligibilityRequestType.PassportValidation, passport);
         Assert.Equal("Country Code on Eligibility with Passport is required", noCountry.Message);
 
+        Assert.Equal("Eligibility request is required", (await eligibility.HandleEligibilityRequestAsync(EligibilityRequestType.CivilIdValidations, null)).Message);
+
         var noPolicy = await eligibility.HandleEligibilityRequestAsync(EligibilityRequestType.MRValidation, JobHost.Request(scope.ServiceProvider));
         Assert.Equal("Policy Number is required", noPolicy.Message);
+        Assert.Equal(0, (await scope.ServiceProvider.GetRequiredService<IFhirClient>().GetAllAsync<Bundle>("Patient")).Total);
 
         var refused = await eligibility.HandleEligibilityRequestAsync(EligibilityRequestType.CivilIdValidations, JobHost.Request(scope.ServiceProvider, ""));
         Assert.False(refused.IsSuccess);
@@ -71,6 +74,12 @@ public class EligibilityTests
         var outcome = await eligibility.ProcessBundleResponseAsync(new Bundle { Type = Bundle.BundleType.Message });
         Assert.False(outcome.IsSuccess);
         Assert.Equal(["The message has no MessageHeader."], outcome.Errors);
+
+        var context = scope.ServiceProvider.GetRequiredService<FHIRDbContext>();
+        context.DhamaniSettings.Single().ApiAddress = host.StubUrl + "/missing";
+        await context.SaveChangesAsync();
+        var notFound = await eligibility.ProcessBundleResponseAsync(new Bundle { Type = Bundle.BundleType.Message });
+        Assert.Equal("Error sending eligibility request: Not Found", notFound.Message);
     }
 
     [Theory]

@@ -66,11 +66,15 @@ public class FhirServerAndBundleTests
             return await bundleService.SendBundleAsync(await bundleService.SerializeBundleToJsonAsync(bundle));
         }
 
-        await bundleService.HandledhamaniResponse(await SendAsync("12345678"));
+        HttpResponseMessage covered = null;
+        Assert.Contains("response: StatusCode: 200", await CaptureConsoleAsync(async () => covered = await SendAsync("12345678")));
+        await bundleService.HandledhamaniResponse(covered);
         var refused = await SendAsync("");
         var refusedJson = await refused.Content.ReadAsStringAsync();
         var error = await Assert.ThrowsAsync<Exception>(() => bundleService.HandledhamaniResponse(refused));
         Assert.Contains("Error Code: BV-00027, Display: Patient identifier is required", error.Message);
+        var badRequest = await bundleService.SendBundleAsync(await bundleService.SerializeBundleToJsonAsync(new Bundle { Type = Bundle.BundleType.Message }));
+        Assert.Equal("Error sending eligibility request: Bad Request", (await Assert.ThrowsAsync<Exception>(() => bundleService.HandledhamaniResponse(badRequest))).Message);
 
         var printed = await CaptureConsoleAsync(() =>
         {
@@ -112,6 +116,7 @@ public class FhirServerAndBundleTests
         Assert.Contains("Resource is valid.", valid);
         Assert.Contains("Validation failed:", invalid);
         Assert.Contains("Severity: Error", invalid);
+        Assert.DoesNotContain("System.String[]", invalid);
     }
 
     internal static async Task<string> CaptureConsoleAsync(Func<System.Threading.Tasks.Task> action)

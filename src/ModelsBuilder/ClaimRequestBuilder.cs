@@ -374,6 +374,7 @@ namespace FHIRPackage.ModelsBuilder
                 }
 
                 _claim.Diagnosis.Add(diagnosis);
+                DiagnosisSequences.Add(diag.Sequence);
             }
 
             return this;

@@ -18,7 +18,7 @@ namespace FHIRPackage.ModelsBuilder
             _costToBeneficiaryComponent.Type = new CodeableConcept(system, code, display);
             return this;
         }
-        public CostToBeneficiaryComponentBuilder SetValue(decimal amount, string unit = "USD", string system = "http://unitsofmeasure.org", string code = "USD")
+        public CostToBeneficiaryComponentBuilder SetValue(decimal amount, string unit = "USD", string system = "urn:iso:std:iso:4217", string code = "USD")
         {
             _costToBeneficiaryComponent.Value = new Quantity
             {

@@ -140,7 +140,7 @@ public class PollRequestBundleBuilder
                 providerLicense)
             .AddTask(task, providerLicense)
             .AddOrganization(providerOrganization, providerLicense)
-            .AddOrganization(insuranceOrganization, providerLicense);
+            .AddOrganization(insuranceOrganization, preAuthReponse.InsurerLicense);
     }
 
     public Bundle Build()

@@ -3,6 +3,7 @@ using FHIRPackage.DbContexts;
 using FHIRPackage.Dtos;
 using FHIRPackage.Enums;
 using FHIRPackage.Interfaces;
+using FHIRPackage.ModelsBuilder;
 using Hl7.Fhir.Model;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -90,6 +91,8 @@ public class PreAuthorizationTests
         var context = scope.ServiceProvider.GetRequiredService<FHIRDbContext>();
         var saved = await context.PreAuthReponses.SingleAsync(p => p.TaskId == task.TaskId);
         Assert.Single(context.ClaimItems.Where(i => i.AuthIdBuilder == saved.AuthIdBuilder));
+        var rebuilt = new PollRequestBundleBuilder().RebuildFromTask(saved).Build();
+        Assert.Contains(rebuilt.Entry, e => e.FullUrl == rebuilt.Entry.Select(r => r.Resource).OfType<Hl7.Fhir.Model.Task>().Single().Owner.Reference);
 
         var poll = await preAuthorization.SendPollRequestAsync(saved.AuthIdBuilder, "LICNS-00001");
 

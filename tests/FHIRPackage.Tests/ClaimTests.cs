@@ -12,9 +12,9 @@ namespace FHIRPackage.Tests;
 public class ClaimTests
 {
     // A pre-authorization approved at its poll: its auth id and the ClaimResponse id the poll saved.
-    private static async Task<(string AuthId, string ClaimResponseId)> ApprovedPreAuthorizationAsync(IServiceProvider services)
+    private static async Task<(string AuthId, string ClaimResponseId)> ApprovedPreAuthorizationAsync(IServiceProvider services, CoverageEligibilityRequestDto? request = null)
     {
-        var authId = await PreAuthorizationTests.PreAuthorizeAsync(services, JobHost.Request(services));
+        var authId = await PreAuthorizationTests.PreAuthorizeAsync(services, request ?? JobHost.Request(services));
         var poll = await services.GetRequiredService<IPreAuthorization>().PreAuthorizationPoll("LICNS-00001", authId);
         Assert.True(poll.IsSuccess, poll.Message);
         return (authId, (string)poll.SimplifiedResponse);
@@ -62,8 +62,7 @@ public class ClaimTests
         var claims = scope.ServiceProvider.GetRequiredService<IClaimRequestService>();
         var request = JobHost.Request(scope.ServiceProvider);
         request.ClaimItems.Items.Clear();
-        var authId = await PreAuthorizationTests.PreAuthorizeAsync(scope.ServiceProvider, request);
-        var claimResponseId = (string)(await scope.ServiceProvider.GetRequiredService<IPreAuthorization>().PreAuthorizationPoll("LICNS-00001", authId)).SimplifiedResponse;
+        var (_, claimResponseId) = await ApprovedPreAuthorizationAsync(scope.ServiceProvider, request);
         var built = await claims.CreateClaimRequestAsync(claimResponseId, JobHost.Request(scope.ServiceProvider));
         await claims.SendClaimRequest(built.Data, claimResponseId);
 
